@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SelviNo
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SelviNo.Data
+{
+    public class Rooms
+    {
+        public List<Kamer> Kamers { get; set; }
+    }
+}

@@ -1,0 +1,678 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using Emgu.CV;
+using Emgu.CV.CvEnum;
+using SelviNo.Data;
+using MessageBox = System.Windows.MessageBox;
+
+namespace SelviNo
+{
+
+    public partial class MainWindow : System.Windows.Window
+    {
+        /// <summary>
+        /// Handles the end of a brightness drag by animating the slider to its final value and then
+        /// pushing that value to the selected camera. _isResizing works as a reentrancy guard: a
+        /// second drag that ends while the flag is set is ignored. This handler clears the flag
+        /// only in the animation's Completed callback, so it stays set for the whole animation.
+        /// </summary>
+        private async void BrightnessSliderDragCompleted(object sender, DragCompletedEventArgs e)
+        {
+            try
+            {
+                if (!_isResizing)
+                {
+                    _isResizing = true;
+                    // Test pictures are paused while the value changes, and turned back on only
+                    // after the camera has the new brightness.
+                    _showTestPicture = false;
+
+                    // Waits until a running refresh finishes, so the camera is not read and
+                    // reconfigured at the same time. It polls every 10 ms and has no timeout.
+                    while (_isRefreshing)
+                    {
+                        await Task.Delay(10);
+                    }
+
+                    double sliderValue = BrightnessSlider.Value;
+                    // The value is read before the drag flag is cleared, so later drag processing
+                    // cannot change what was captured here.
+                    _isDraggingSlider = false; // Stop drag-processing
+
+                    if (sender is Slider slider)
+                    {
+                        RoutedPropertyChangedEventArgs<double> args = new RoutedPropertyChangedEventArgs<double>(slider.Value, slider.Value + e.HorizontalChange);
+
+                        // The target is the current value plus the drag's horizontal change, taken
+                        // as a fraction of the range. Example: Min 0, Max 255, Value 100, change
+                        // 20 gives 120 / 255 = 0.47, so the new value is 0 + 255 × 0.47 = 120.
+                        double wheelPercentage = (slider.Value + e.HorizontalChange) / (slider.Maximum - slider.Minimum); // Bereken het percentage van de huidige waarde
+                        // Clamps the fraction to [0, 1] so the animation can never go past the
+                        // slider's ends.
+                        wheelPercentage = Math.Max(0, Math.Min(1, wheelPercentage));
+                        double newValue = slider.Minimum + (slider.Maximum - slider.Minimum) * wheelPercentage; // Bereken de nieuwe waarde op basis van het percentage
+
+                        // Maak een animatie voor de Value-eigenschap
+                        DoubleAnimation animation = new DoubleAnimation
+                        {
+                            From = slider.Value,
+                            To = newValue,
+                            Duration = TimeSpan.FromMilliseconds(1300),
+                            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                        };
+
+                        // The brightness is applied to the camera only after the animation has
+                        // finished. This avoids sending every intermediate animated value to the
+                        // device.
+                        animation.Completed += async (s, p) =>
+                        {
+                            // Stel de uiteindelijke waarde in nadat de animatie is voltooid
+                            slider.Value = newValue;
+                            // Setting Value after the animation makes the end value stick even
+                            // when the animation's hold on the property stops.
+                            slider.UpdateLayout(); // Forceer een zichtbare update
+
+                            // Pas de helderheid toe op de camera
+                            if (this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] != null && this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened)
+                            {
+                                videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].Set(CapProp.Brightness, newValue);
+                            }
+
+                            // Remembers the value per combobox index, so switching back to this
+                            // camera restores it.
+                            this._brightnessSlider2CaptureID[_cameraComboboxListindex] = newValue;
+
+                            _isResizing = false;
+                            _showTestPicture = true;
+
+                            await ShowTestPictures();
+                        };
+
+                        // Start de animatie in de slider
+                        await slider.Dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            // The animation is started through the slider's dispatcher so it runs
+                            // on the UI thread.
+                            slider.BeginAnimation(RangeBase.ValueProperty, animation);
+
+                        }));
+
+                        // Keeps the handler alive briefly while the 1300 ms animation runs. The
+                        // camera update itself is driven by Completed, not by this delay.
+                        await Task.Delay(1000);
+                    }
+                    else
+                    {
+                        SafeLog("BrightnessSliderDragCompleted: slider == null");
+                        MessageBox.Show($"Fout bij het aanpassen van de helderheid: ", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // Errors are logged and shown, and test pictures stay off until a later action
+                // turns them back on.
+                SafeLog("BrightnessSliderDragCompleted: " + ex.Message);
+                MessageBox.Show($"Fout bij het aanpassen van de helderheid: " + ex.Message, "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Error);
+                _showTestPicture = false;
+            }
+            finally
+            {
+                // Focus moves through the window and the status bar to end on the slider, so
+                // keyboard input goes back to it.
+                this.Focus();
+                StatusBar.Focus();
+                BrightnessSlider.Focus();
+            }
+        }
+
+        /// <summary>
+        /// Clicking on the rounded border jumps the slider to the clicked spot with the same
+        /// animation. Unlike the drag handler, finally always clears _isResizing here.
+        /// </summary>
+        private async void RoundedBorderMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            try
+            {
+                if (!_isResizing)
+                {
+                    _isResizing = true;
+                    _showTestPicture = false;
+
+                    // Same wait as in the drag handler: camera reads and brightness changes must
+                    // not overlap.
+                    while (_isRefreshing)
+                    {
+                        await Task.Delay(10);
+                    }
+
+                    if (this.FindName("BrightnessSlider") is Slider slider)
+                    {
+                        // Bepaal de klikpositie relatief tot de slider
+                        Point clickPosition = e.GetPosition(slider);
+                        // Converts the click's X position into a fraction of the slider width.
+                        // Example: X 150 on a 300 wide slider gives 0.5; with a range of -64..64
+                        // that becomes 0.
+                        double clickWheelPercentage = clickPosition.X / slider.ActualWidth;
+                        clickWheelPercentage = Math.Max(0, Math.Min(1, clickWheelPercentage));
+                        // The result is also clamped to the per-camera limits stored for the
+                        // selected camera, which may be narrower than the slider's own range.
+                        double newValue = slider.Minimum + (slider.Maximum - slider.Minimum) * clickWheelPercentage;
+
+                        // Begrens de nieuwe waarde binnen het minimum en maximum
+                        newValue = Math.Max(_brightnessSliderMinimum2CaptureID[_cameraComboboxListindex], Math.Min(_brightnessSliderMaximum2CaptureID[_cameraComboboxListindex], newValue));
+
+                        // Maak een animatie voor de Value-eigenschap
+                        DoubleAnimation animation = new DoubleAnimation
+                        {
+                            From = slider.Value,
+                            To = newValue,
+                            Duration = TimeSpan.FromMilliseconds(1300),
+                            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                        };
+
+                        // Voeg een Completed-event toe om de uiteindelijke waarde in te stellen en de helderheid toe te passen
+                        e.Handled = true;
+                        // e.Handled is set before the animation starts, so parent elements do not
+                        // also react to this click.
+                        animation.Completed += async (s, p) =>
+                        {
+                            slider.Value = newValue;
+                            slider.UpdateLayout(); // Forceer update van de slider
+
+                            // Pas de helderheid toe op de camera
+                            if (this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] != null && this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened)
+                            {
+                                videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].Set(CapProp.Brightness, newValue);
+                            }
+
+                            this._brightnessSlider2CaptureID[_cameraComboboxListindex] = newValue;
+
+                            _isResizing = false;
+                            _showTestPicture = true;
+
+                            await ShowTestPictures();
+                        };
+
+                        // Start de animatie in de slider
+                        await slider.Dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            slider.BeginAnimation(RangeBase.ValueProperty, animation);
+                        }));
+
+                        // Gives the animation time to run before finally changes focus and the
+                        // flag.
+                        await Task.Delay(1000);
+                    }
+                    else
+                    {
+                        SafeLog("RoundedBorderMouseDown: slider == null");
+                        MessageBox.Show($"Fout bij het aanpassen van de helderheid: ", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                SafeLog("RoundedBorderMouseDown: " + ex.Message);
+                MessageBox.Show($"Fout bij het aanpassen van de helderheid: " + ex.Message, "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Error);
+                _showTestPicture = false;
+            }
+            finally
+            {
+                this.Focus();
+                StatusBar.Focus();
+                RoundedBorder.Focus();
+                // Clearing the flag here lets the next click be processed even if the animation
+                // has not completed yet.
+                _isResizing = false;
+            }
+        }
+
+        private void OptionsPracticeNameTextTextChanged(object sender, TextChangedEventArgs e)
+        {
+            // Any edit to the practice name immediately updates the welcome text.
+            SetTextInTextBox(OptionsPracticeNameText.Text);
+        }
+
+        /// <summary>
+        /// An empty name falls back to the welcome text built from the chosen locations; if no
+        /// locations are chosen, the generic practice wording is used.
+        /// </summary>
+        private void SetTextInTextBox(string newtext)
+        {
+            if (string.IsNullOrEmpty(newtext))
+            {
+                if (!string.IsNullOrEmpty(_practicesAvailable))
+                {
+                    this.SettingsWelcomeText.Text = string.Format(LanguageResourcesBase.Welcome_In, _practicesAvailable);
+                }
+                else
+                {
+                    this.SettingsWelcomeText.Text = string.Format(LanguageResourcesBase.Welcome_In, LanguageResourcesBase.Welcome_In_Practice);
+                }
+            }
+            else
+            {
+                this.SettingsWelcomeText.Text = newtext;
+            }
+        }
+
+        /// <summary>
+        /// Switches the active camera: rebuilds the list of chosen locations, highlights the
+        /// camera's entry, restores that camera's brightness range and value, and decides whether
+        /// sign-in is enabled.
+        /// </summary>
+        private async void CameraComboboxSelectionChangedAsync(object sender, SelectionChangedEventArgs e)
+        {
+            try
+            {
+                int intCameraCombobox = CameraCombobox.SelectedIndex;
+                if (intCameraCombobox != -1 && this.AvailableCameras != null)
+                {
+                    this._practicesAvailable = string.Empty;
+                    this.InloggenButton.IsEnabled = _isScanningEnabled;
+
+                    // The loop is 1-based, so children are read at pa - 1. Children that are not
+                    // checkboxes are skipped.
+                    for (int pa = 1; pa <= StackPanelPracticesAvailable.Children.Count; pa++)
+                    {
+                        if (StackPanelPracticesAvailable.Children[pa - 1] is CheckBox checkBox)
+                        {
+                            if (checkBox.IsChecked == true)
+                            {
+                                // Each checked location is followed by " en ", so the list reads
+                                // "A en B en " until it is trimmed.
+                                _practicesAvailable = _practicesAvailable + checkBox.Content?.ToString() + " en ";
+                            }
+                        }
+                    }
+
+                    if (!string.IsNullOrEmpty(_practicesAvailable))
+                    {
+                        // Removes the trailing four characters " en ". Example: "A en B en "
+                        // becomes "A en B".
+                        _practicesAvailable = _practicesAvailable[..^4];
+                        this.SettingsWelcomeText.Text = string.Format(LanguageResourcesBase.Welcome_In, _practicesAvailable);
+
+                        // Only one camera is active at a time, so the combobox index selects the
+                        // camera for every per-camera lookup below.
+                        _cameraComboboxListindex = intCameraCombobox; // Since only 1 camera can be active at the same time.
+
+                        //highlight camera selected
+                        int count = 1;
+
+                        foreach (var block in CamerasRichTextBox.Document.Blocks)
+                        {
+                            if (block is Paragraph paragraph)
+                            {
+                                foreach (var inline in paragraph.Inlines)
+                                {
+                                    if (inline is Run run)
+                                    {
+                                        // Runs are matched by their tag, which carries the
+                                        // combobox index. The selected camera is shown bold dark
+                                        // blue, its warning in red, and every other run is reset
+                                        // to normal gray.
+                                        if (run.Tag?.ToString() == $"styledRun{intCameraCombobox}")
+                                        {
+                                            run.Foreground = Brushes.DarkBlue;
+                                            run.FontWeight = FontWeights.Bold;
+                                        }
+                                        else if (run.Tag?.ToString() == $"styledRunWarning{intCameraCombobox}")
+                                        {
+                                            run.Foreground = Brushes.Red;
+                                        }
+                                        else
+                                        {
+                                            run.Foreground = Brushes.DarkGray;
+                                            run.FontWeight = FontWeights.Normal;
+                                        }
+
+                                        count++;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        _cameraComboboxListindex = intCameraCombobox; // Since only 1 camera can be active at the same time.
+
+                        //highlight camera selected
+                        int count = 1;
+
+                        foreach (var block in CamerasRichTextBox.Document.Blocks)
+                        {
+                            if (block is Paragraph paragraph)
+                            {
+                                foreach (var inline in paragraph.Inlines)
+                                {
+                                    if (inline is Run run)
+                                    {
+                                        if (run.Tag?.ToString() == $"styledRun{intCameraCombobox}")
+                                        {
+                                            run.Foreground = Brushes.DarkBlue;
+                                            run.FontWeight = FontWeights.Bold;
+                                        }
+                                        else if (run.Tag?.ToString() == $"styledRunWarning{intCameraCombobox}")
+                                        {
+                                            run.Foreground = Brushes.Red;
+                                        }
+                                        else
+                                        {
+                                            run.Foreground = Brushes.DarkGray;
+                                            run.FontWeight = FontWeights.Normal;
+                                        }
+
+                                        count++;
+                                    }
+                                }
+                            }
+                        }
+                    }
+
+                    _showTestPicture = false;
+
+                    // One frame is read as a check: slider settings are applied only when the
+                    // camera actually returns an image.
+                    Mat image = new Mat();
+
+                    if (this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] != null && this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened)
+                    {
+                        this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].Read(image);
+                        if (!image.IsEmpty)
+                        {
+                            if (this.FindName("BrightnessSlider") is Slider slider)
+                            {
+                                slider.Minimum = this._brightnessSliderMinimum2CaptureID[_cameraComboboxListindex];
+                                slider.Maximum = this._brightnessSliderMaximum2CaptureID[_cameraComboboxListindex];
+                                slider.TickFrequency = this._brightnessSliderTickFrequency2CaptureID[_cameraComboboxListindex];
+
+                                double newValue = this._brightnessSlider2CaptureID[_cameraComboboxListindex];
+                                // The stored value is clamped to this camera's limits before it is
+                                // animated to.
+                                newValue = Math.Max(_brightnessSliderMinimum2CaptureID[_cameraComboboxListindex], Math.Min(_brightnessSliderMaximum2CaptureID[_cameraComboboxListindex], newValue));  // Begrens de nieuwe waarde binnen het minimum en maximum
+
+                                DoubleAnimation animation = new DoubleAnimation
+                                {
+                                    From = slider.Value,
+                                    To = newValue,
+                                    Duration = TimeSpan.FromMilliseconds(300),
+                                    EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                                };
+
+                                animation.Completed += (s, p) =>
+                                {
+                                    slider.Value = newValue;
+                                    slider.UpdateLayout(); // Forceer update van de slider
+
+                                    // Pas de helderheid toe op de camera
+                                    VideoCapture? videoCapture = this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]];
+                                    if (videoCapture?.IsOpened == true)
+                                    {
+                                        videoCapture.Set(CapProp.Brightness, newValue);
+                                    }
+                                    this._brightnessSlider2CaptureID[_availableCamera2CaptureID[_cameraComboboxListindex]] = newValue;
+
+                                    _showTestPicture = true;
+                                };
+
+                                // Start de animatie in de slider
+                                slider.BeginAnimation(RangeBase.ValueProperty, animation);
+
+                                // Waits for the 300 ms animation, so the enabled checks below see
+                                // the new Minimum and Maximum.
+                                await Task.Delay(1000);
+
+                                // When both limits are zero or negative, the camera has no
+                                // adjustable range, so the slider is hidden and brightness is left
+                                // to the pc settings.
+                                if (slider.Minimum <= 0 && slider.Maximum <= 0)
+                                {
+                                    this._brightnessEnabled[intCameraCombobox] = false;
+                                    this.SliderLabel.Content = "Helderheid ingesteld via pc";
+                                    slider.IsEnabled = false;
+                                    this.RoundedBorder.Visibility = Visibility.Hidden;
+                                    slider.Visibility = Visibility.Hidden;
+                                    // A fixed height of 22 shrinks the panel down to the label
+                                    // only.
+                                    this.SliderStackPanel.Height = 22;
+                                    this.BrightnessSlider.Focus();
+                                }
+                                else
+                                {
+                                    this._brightnessEnabled[intCameraCombobox] = true;
+                                    this.SliderLabel.Content = string.Format(LanguageResourcesBase.AdjustBrightness, (intCameraCombobox + 1).ToString());
+                                    this.RoundedBorder.Visibility = Visibility.Visible;
+                                    slider.Visibility = Visibility.Visible;
+                                    // NaN restores automatic height so the slider fits again.
+                                    this.SliderStackPanel.Height = double.NaN;
+                                    this.CameraCombobox.Focus();
+                                }
+
+                                // This is false if the animation has not completed yet. In that
+                                // case the pictures and scrolling are skipped here, and finally
+                                // shows the pictures anyway.
+                                if (_showTestPicture)
+                                {
+                                    _doOneAction = true;
+                                    await ShowTestPictures();
+
+                                    foreach (var block in CamerasRichTextBox.Document.Blocks)
+                                    {
+                                        if (block is Paragraph paragraph)
+                                        {
+                                            foreach (var inline in paragraph.Inlines)
+                                            {
+                                                if (inline is Run run)
+                                                {
+                                                    if (run.Tag?.ToString() == $"styledRun{_cameraComboboxListindex}")
+                                                    {
+                                                        Rect rect = run.ContentStart.GetCharacterRect(LogicalDirection.Forward);
+                                                        ScrollViewer scrollViewer = GetScrollViewer(CamerasRichTextBox);
+
+                                                        if (scrollViewer != null)
+                                                        {
+                                                            // Scrolls the camera list so the selected camera's
+                                                            // run sits at the top.
+                                                            scrollViewer.ScrollToVerticalOffset(rect.Top);
+                                                        }
+                                                    }
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                SafeLog("RoundedBorderMouseDown: slider == null");
+                                MessageBox.Show($"Fout bij het aanpassen van de helderheid: ", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Error);
+                                this._brightnessEnabled[intCameraCombobox] = false;
+                                this.SliderLabel.Content = "Helderheid instellingen pc";
+                                this.BrightnessSlider.IsEnabled = false;
+                                this.RoundedBorder.Visibility = Visibility.Hidden;
+                                this.BrightnessSlider.Visibility = Visibility.Hidden;
+                                this.SliderStackPanel.Height = 22;
+                                return;
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    // With no camera selected, or no camera list, sign-in stays off.
+                    this.InloggenButton.IsEnabled = false;
+                }
+            }
+            catch (Exception ex)
+            {
+                this.SafeLog("CameraCombobox_SelectionChanged: " + ex.Message);
+            }
+            finally
+            {
+                // Sign-in rule: with no location checkboxes it depends only on scanning being
+                // enabled. With checkboxes, it also needs at least one checked location and a
+                // selected camera.
+                if (StackPanelPracticesAvailable.Children.Count == 0)
+                {
+                    this.InloggenButton.IsEnabled = _isScanningEnabled;
+                }
+                else
+                {
+                    if (string.IsNullOrEmpty(this._practicesAvailable))
+                    {
+                        this.InloggenButton.IsEnabled = false;
+                    }
+                    else
+                    {
+                        this.InloggenButton.IsEnabled = (CameraCombobox.SelectedIndex > -1 && _isScanningEnabled);
+
+                        // The list is rebuilt here because the camera switch above may not have
+                        // run or may have failed part way.
+                        _practicesAvailable = string.Empty;
+
+                        for (int pa = 1; pa <= StackPanelPracticesAvailable.Children.Count; pa++)
+                        {
+                            if (StackPanelPracticesAvailable.Children[pa - 1] is CheckBox checkBox)
+                            {
+                                if (checkBox.IsChecked == true)
+                                {
+                                    _practicesAvailable = _practicesAvailable + checkBox.Content?.ToString() + " en ";
+                                }
+                            }
+                        }
+
+                        if (!string.IsNullOrEmpty(_practicesAvailable))
+                        {
+                            _practicesAvailable = _practicesAvailable[..^4];
+                            this.InloggenButton.IsEnabled = _isScanningEnabled;
+                        }
+                        else
+                        {
+                            this.InloggenButton.IsEnabled = false;
+                        }
+                    }
+                }
+
+                // Test pictures are always resumed at the end, whatever path was taken above.
+                _doOneAction = false;
+                _showTestPicture = true;
+
+                await ShowTestPictures();
+            }
+        }
+
+        private void OptionsDurationComboboxSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            try
+            {
+                int intOptionsDurationCombobox = OptionsDurationCombobox.SelectedIndex;
+
+                if (intOptionsDurationCombobox != -1)
+                {
+                    // The selected index counts as whole seconds and is stored in milliseconds.
+                    // Example: index 3 gives 3000.
+                    _circleWaitingInThousendOfSeconds = (int)(intOptionsDurationCombobox * 1000);
+
+                    // The text element may not exist yet while the window is still loading.
+                    if (this.ProgressPercentageText != null)
+                    {
+                        this.ProgressPercentageText.Text = intOptionsDurationCombobox.ToString();
+                        this.ProgressPercentageText.UpdateLayout();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                this.SafeLog("OptionsDurationComboboxSelectionChanged: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Runs when a location checkbox is checked. It rebuilds the location list and welcome
+        /// text, and shows a red notice when no location is selected.
+        /// </summary>
+        private void CheckBoxChecked(object sender, RoutedEventArgs e)
+        {
+            if (sender is CheckBox checkBox)
+            {
+                SettingsRichTextBox.Visibility = Visibility.Hidden;
+                SettingsRichTextBox.Document.Blocks.Clear();
+                // A new document replaces the old one, so earlier notices never pile up.
+                SettingsRichTextBox.Document = new FlowDocument();
+
+                this._practicesAvailable = string.Empty;
+                // This is a provisional state; it is turned off again below when no location is
+                // checked.
+                this.InloggenButton.IsEnabled = (CameraCombobox.SelectedIndex > -1 && _isScanningEnabled);
+
+                for (int pa = 1; pa <= StackPanelPracticesAvailable.Children.Count; pa++)
+                {
+                    if (StackPanelPracticesAvailable.Children[pa - 1] is CheckBox checkBoxasd)
+                    {
+                        if (checkBoxasd.IsChecked == true)
+                        {
+                            _practicesAvailable = _practicesAvailable + checkBoxasd.Content?.ToString() + " en ";
+                        }
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(_practicesAvailable))
+                {
+                    _practicesAvailable = _practicesAvailable[..^4];
+                    this.SettingsWelcomeText.Text = string.Format(LanguageResourcesBase.Welcome_In, _practicesAvailable);
+                }
+                else
+                {
+                    this.SettingsWelcomeText.Text = string.Format(LanguageResourcesBase.Welcome_In, LanguageResourcesBase.Welcome_In_Practice);
+
+                    string setText = LanguageResourcesBase.Practice_NotSelected;
+
+                    Paragraph paragraph1 = new Paragraph();
+                    Run run1 = new Run(setText);
+                    run1.FontSize = 20;
+                    run1.Foreground = new SolidColorBrush(Colors.DarkBlue);
+                    paragraph1.Inlines.Add(run1);
+
+                    TextRange textRange1 = new TextRange(ResultRichTextBox.Selection.Start, ResultRichTextBox.Selection.End);
+                    textRange1.ApplyPropertyValue(TextElement.FontSizeProperty, 20.0);
+
+                    Run run3 = new Run(LanguageResourcesBase.Practice_NoLocation);
+                    run3.FontSize = 18;
+                    run3.FontStyle = FontStyles.Italic;
+                    run3.Foreground = new SolidColorBrush(Colors.Red);
+                    paragraph1.Inlines.Add(run3);
+
+                    TextRange textRange2 = new TextRange(ResultRichTextBox.Selection.Start, ResultRichTextBox.Selection.End);
+                    textRange2.ApplyPropertyValue(TextElement.FontSizeProperty, 20.0);
+
+                    SettingsRichTextBox.Document.Blocks.Add(paragraph1);
+                    SettingsRichTextBox.Visibility = Visibility.Visible;
+
+                    this.InloggenButton.IsEnabled = false;
+                }
+
+                // Keeps the current selection for use elsewhere; it is empty when nothing is
+                // checked.
+                _practicesChecked = _practicesAvailable;
+
+                // A custom practice name always takes precedence over the text built from the
+                // locations.
+                if (!string.IsNullOrEmpty(OptionsPracticeNameText.Text))
+                {
+                    this.SettingsWelcomeText.Text = OptionsPracticeNameText.Text;
+                }
+            }
+        }
+    }
+}
