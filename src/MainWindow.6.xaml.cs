@@ -244,9 +244,10 @@ namespace SelviNo
                                     // Toon het beeld
                                     using (var image = new Image<Bgr, byte>(frame))
                                     {
-                                        // The snackbar is built inside Task.Run. Its only purpose
-                                        // here is to hold the preview image taken from this frame.
-                                        await Task.Run(() =>
+                                        // The snackbar is built on the UI thread, as WPF elements
+                                        // must be. Its only purpose here is to hold the preview
+                                        // image taken from this frame.
+                                        await Dispatcher.InvokeAsync(() =>
                                         {
                                             BrightnessSnackImage = new Snackbar
                                             {
@@ -256,13 +257,13 @@ namespace SelviNo
                                                 {
                                                     Image =
                                                     {
-                                                        Source = QRCodeDetectionUtilities.ConvertImageToBitmapImage(image),
+                                                        Source = ConvertToBitmapImage(image),
                                                     }
                                                 },
                                             };
 
                                             BrightnessSnackImage.Style = null;
-                                        }, token);
+                                        }, System.Windows.Threading.DispatcherPriority.Normal, token);
                                         // After a frame has been analysed, the loop moves on to
                                         // the next camera. The statements below in this iteration
                                         // are for the other outcomes only.
@@ -595,24 +596,6 @@ namespace SelviNo
             }
         }
 
-        public class App : Application
-        {
-            protected override void OnStartup(StartupEventArgs e)
-            {
-                base.OnStartup(e);
-
-                DispatcherUnhandledException += (sender, args) =>
-                {
-                    MessageBox.Show("Unhandled exception: " + args.Exception.Message, "Fatal Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                    SelviNo.MainWindow.Logger.Write("Onverwacht afsluiten van MeldaVik QR-code lezer");
-                    SelviNo.MainWindow.Logger.Write("Unhandled exception: " + args.Exception.Message);
-                    // Marking the exception handled keeps the application running after the
-                    // message box and the log entries.
-                    args.Handled = true;
-                };
-            }
-        }
-
         public class MainViewModel
         {
             public QRCodeReaderViewModel QRCodeReader { get; set; }
@@ -740,11 +723,6 @@ namespace SelviNo
                 }
             }
         }
-        public partial class QRCodeReaderViewModel : ViewModelBase
-        {
-            private ObservableCollection<string> _cameraCaptions;
-        }
-
         private void AfterWindowContentRendered(object s, EventArgs e)
         {
             // Once the content has rendered, any pending resize timer is stopped and a redraw runs

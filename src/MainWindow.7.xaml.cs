@@ -70,13 +70,13 @@ namespace SelviNo
             private static string _logDirectory;
             private static string _logFilePath;
             /// <summary>
-            /// Only this field is read by Write; the Initialize parameter of the same name shadows
-            /// it and is never stored.
+            /// Only this field is read by Write; Initialize stores its argument here.
             /// </summary>
             private static bool _isProduction = true; // Set this to true or false based on environment
 
             public static void Initialize(bool _isProduction)
             {
+                Logger._isProduction = _isProduction;
                 // Logs go under the roaming application data folder; the directory is created if
                 // absent.
                 _logDirectory = Path.Combine(

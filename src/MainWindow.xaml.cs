@@ -1,4 +1,7 @@
 using System;
+using System.ComponentModel;
+using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -9,7 +12,11 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
+using Emgu.CV.Structure;
 using SelviNo.Data;
+using System.Windows.Threading;
+using ZXing;
+using ZXing.EmguCV;
 using MessageBox = System.Windows.MessageBox;
 
 namespace SelviNo
@@ -17,6 +24,283 @@ namespace SelviNo
 
     public partial class MainWindow : System.Windows.Window
     {
+        // Five DirectShow slots: GetAllCameras probes device indices 0 to 4.
+        private const int CameraSlots = 5;
+
+        private bool _isResizing;
+        private bool _showTestPicture = true;
+        private bool _isRefreshing;
+        private bool _isDraggingSlider;
+        private bool _isScanningEnabled = true;
+        private bool _doOneAction;
+        private bool _isLoading;
+        private bool _isStartingQRReader;
+        private bool _isStepSettings = true;
+        private bool _isDatabaseAvailable;
+        private bool _isClosing;
+        private bool _noRecurrency;
+        private bool _isProduction = true;
+        private bool _isSQLServer;
+        private bool _usePatientPicture = true;
+        private bool _useOperatorPicture = true;
+        private bool _showScanPicture;
+
+        private string _practicesAvailable = string.Empty;
+        private string _practicesChecked = string.Empty;
+        private string _overRulePracticeName = string.Empty;
+        private string _currentConnection = string.Empty;
+        private string _currentDatabaseNameAndDirectory = string.Empty;
+        private string _crentPathDatabase = string.Empty;
+        private readonly string _registryPath = @"Software\MeldaVik\";
+        // The deployment's key for the stored SQL Server password; it is not known here.
+        private readonly string _encryptionKey = "<deployment-encryption-key>";
+        private readonly string DateCompiled = " - " + File.GetLastWriteTime(Environment.ProcessPath).ToString("dd-MM-yyyy");
+
+        private int _cameraComboboxListindex;
+        private int _circleWaitingInThousendOfSeconds = 5000;
+        private int _circleWaitingInSeconds;
+        private int _circleWaitingInterval = 1;
+        private double _SplitterHorizontalHeightStepQRCode = 1;
+
+        private readonly VideoCapture[] videoCaptures = new VideoCapture[CameraSlots];
+        private readonly int[] _availableCamera2CaptureID = new int[CameraSlots];
+        private readonly double[] _brightnessSlider2CaptureID = new double[CameraSlots];
+        private readonly double[] _brightnessSliderMinimum2CaptureID = new double[CameraSlots];
+        private readonly double[] _brightnessSliderMaximum2CaptureID = new double[CameraSlots];
+        private readonly double[] _brightnessSliderTickFrequency2CaptureID = new double[CameraSlots];
+        private readonly bool[] _brightnessEnabled = new bool[CameraSlots];
+        private readonly System.Windows.Controls.Image[] cameraImages = new System.Windows.Controls.Image[CameraSlots];
+
+        private List<int> AvailableCameras;
+        private List<Kamer> AllKamers;
+        private List<Appointment> Appointments;
+
+        private readonly QRCodeReaderViewModel _qrReader = new QRCodeReaderViewModel();
+        private readonly ImageViewModel _imageVM = new ImageViewModel();
+        private readonly IsMaximizedViewModel _maximizeVM;
+
+        private readonly DispatcherTimer _resizeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+        private readonly DispatcherTimer resizeDelayTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+        private readonly DispatcherTimer resizeCompletionTimeout = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+        private CancellationTokenSource _scanQRCodeCancellation;
+        private CancellationTokenSource _showPicturesCancellation;
+        private IInputElement _lastFocusedElement;
+        private Snackbar BrightnessSnackImage;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            _maximizeVM = new IsMaximizedViewModel(WindowState);
+            DataContext = new MainViewModel { QRCodeReader = _qrReader, ImageView = _imageVM, IsMaximized = _maximizeVM };
+
+            _resizeTimer.Tick += (s, e) =>
+            {
+                _resizeTimer.Stop();
+                TryRedraw();
+            };
+            resizeDelayTimer.Tick += ResizeDelayTimerTickAsync;
+            resizeCompletionTimeout.Tick += ResizeCompletionTimeoutTickAsync;
+            Closing += MainWindowClosing;
+
+            StartSettingsStep();
+        }
+
+        /// <summary>
+        /// The settings step: database, cameras and rooms are loaded under the wait cursor, then
+        /// the test pictures run until sign-in.
+        /// </summary>
+        private async void StartSettingsStep()
+        {
+            Mouse.OverrideCursor = Cursors.Wait;
+            await ShowWaitingProgressBar();
+            GetDatabaseProperties();
+            _isDatabaseAvailable = CheckDatabaseAsync();
+            GetAllCameras();
+            // GetAllKamers clears the wait cursor.
+            GetAllKamers();
+            HideWaitingProgressBar();
+            await ShowTestPictures();
+        }
+
+        private void SafeLog(string message)
+        {
+            try
+            {
+                Logger.Write(message);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Runs the test pictures of the settings step, one loop at a time: a call while a loop
+        /// runs returns at once. The loop stops when _showTestPicture is cleared, the window closes
+        /// or _showPicturesCancellation is cancelled, and after one pass when _doOneAction is set.
+        /// </summary>
+        private async Task ShowTestPictures()
+        {
+            if (_showPicturesCancellation != null)
+            {
+                return;
+            }
+            _showPicturesCancellation = new CancellationTokenSource();
+            CancellationToken token = _showPicturesCancellation.Token;
+            try
+            {
+                while (_showTestPicture && !_isClosing && !token.IsCancellationRequested)
+                {
+                    _isRefreshing = true;
+                    await RefreshTestPicture(token);
+                    _isRefreshing = false;
+                    if (_doOneAction)
+                    {
+                        break;
+                    }
+                    await Task.Delay(100, token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            finally
+            {
+                _isRefreshing = false;
+                CancellationTokenSource source = _showPicturesCancellation;
+                _showPicturesCancellation = null;
+                source.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Reads one frame of the selected camera and shows it in DeskTopImage; null when the
+        /// camera gives none. A cancelled token ends in OperationCanceledException.
+        /// </summary>
+        private async Task<Mat> ShowCameraFrame(CancellationToken token)
+        {
+            await Task.Delay(1, token);
+            VideoCapture capture = videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]];
+            Mat frame = new Mat();
+            if (capture == null || !capture.IsOpened || !capture.Read(frame) || frame.IsEmpty)
+            {
+                frame.Dispose();
+                return null;
+            }
+            using (var image = new Image<Bgr, byte>(frame))
+            {
+                DeskTopImage.Source = ConvertToBitmapImage(image);
+            }
+            return frame;
+        }
+
+        private async Task<string> GetScreenPictureEmpty(CancellationToken token)
+        {
+            (await ShowCameraFrame(token))?.Dispose();
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Shows one frame and returns the text of the QR code in it, or string.Empty. Frames
+        /// taken while _noRecurrency is set are not decoded.
+        /// </summary>
+        private async Task<string> GetScreenPicture(CancellationToken token)
+        {
+            using Mat frame = await ShowCameraFrame(token);
+            if (frame == null || _noRecurrency)
+            {
+                return string.Empty;
+            }
+            BarcodeReader reader = new BarcodeReader();
+            reader.Options.PossibleFormats = new List<BarcodeFormat> { BarcodeFormat.QR_CODE };
+            reader.Options.TryHarder = true;
+            Result result = reader.Decode(frame);
+            if (result == null)
+            {
+                return string.Empty;
+            }
+            if (_showScanPicture)
+            {
+                QRCodeScannedImage.Source = DeskTopImage.Source;
+                QRCodeScannedImage.Visibility = Visibility.Visible;
+            }
+            return result.Text;
+        }
+
+        /// <summary>
+        /// Redraws after a size change. In the reader step it also stops the scan; the reader
+        /// restarts 300 ms after the last change.
+        /// </summary>
+        private void TryRedraw()
+        {
+            try
+            {
+                if (!_isStepSettings && !_isStartingQRReader && !_isClosing)
+                {
+                    _isResizing = true;
+                    _scanQRCodeCancellation?.Cancel();
+                    StatusText.Text = LanguageResourcesBase.IsResizing;
+                    resizeDelayTimer.Stop();
+                    resizeDelayTimer.Start();
+                    resizeCompletionTimeout.Stop();
+                    resizeCompletionTimeout.Start();
+                }
+                UpdateLayout();
+                CanvasOverlay.Height = DeskTopImage.ActualHeight;
+                CanvasOverlay.Width = DeskTopImage.ActualWidth;
+            }
+            catch (Exception ex)
+            {
+                SafeLog("TryRedraw: " + ex.Message);
+            }
+        }
+
+        private void ResizeDelayTimerTickAsync(object sender, EventArgs e)
+        {
+            resizeDelayTimer.Stop();
+            EndResize(LanguageResourcesBase.IsResizing_Ready);
+        }
+
+        /// <summary>
+        /// The timeout also runs while a scan goes on; it acts only on a resize that never
+        /// completed.
+        /// </summary>
+        private void ResizeCompletionTimeoutTickAsync(object sender, EventArgs e)
+        {
+            resizeCompletionTimeout.Stop();
+            if (_isResizing && !_isStepSettings)
+            {
+                resizeDelayTimer.Stop();
+                EndResize(LanguageResourcesBase.IsResizing);
+            }
+        }
+
+        private void EndResize(string status)
+        {
+            resizeCompletionTimeout.Stop();
+            if (_isClosing)
+            {
+                return;
+            }
+            _isResizing = false;
+            StatusText.Text = status;
+            InitializeAsync();
+        }
+
+        private void MainWindowClosing(object sender, CancelEventArgs e)
+        {
+            _isClosing = true;
+            _scanQRCodeCancellation?.Cancel();
+            _showPicturesCancellation?.Cancel();
+            for (int i = 0; i < videoCaptures.Length; i++)
+            {
+                videoCaptures[i]?.Release();
+                videoCaptures[i]?.Dispose();
+                videoCaptures[i] = null;
+            }
+            SafeLog("Afsluiten van MeldaVik QR-code lezer");
+        }
+
         /// <summary>
         /// Handles the end of a brightness drag by animating the slider to its final value and then
         /// pushing that value to the selected camera. _isResizing works as a reentrancy guard: a
@@ -421,7 +705,7 @@ namespace SelviNo
                                     {
                                         videoCapture.Set(CapProp.Brightness, newValue);
                                     }
-                                    this._brightnessSlider2CaptureID[_availableCamera2CaptureID[_cameraComboboxListindex]] = newValue;
+                                    this._brightnessSlider2CaptureID[_cameraComboboxListindex] = newValue;
 
                                     _showTestPicture = true;
                                 };
