@@ -1,4 +1,4 @@
-// Stand-in: only the members MainWindow.6.xaml.cs uses (RefreshTestPicture).
+// The controls that RefreshTestPicture (MainWindow.6.xaml.cs) builds, with only the members it uses.
 using System.Windows.Controls;
 
 namespace SelviNo
