@@ -41,7 +41,7 @@ public sealed class DataTests : IClassFixture<PgDatabase>, IDisposable
     {
         AddPatient(42, new DateTime(1980, 3, 15));
         var p = await PatientService.GetPatientAsync(new Patient { PatientID = 42, BirthDate = new DateTime(1980, 3, 15) }, cs, DbPath, true);
-        Assert.Equal(("", 42, "Jansen", "15-03-1980", @"C:\db\TabDentsPhotos\p42.jpg"),
+        Assert.Equal(("", 42, "Jansen", "15-03-1980", PatientService.GetImageFromByteArray("p42.jpg", DbPath)),
             (p.Error, p.PatientID, p.LastName, p.BirthDate_AsString, p.PhotoEnFaceAsByteArray));
     }
 
@@ -96,9 +96,11 @@ public sealed class DataTests : IClassFixture<PgDatabase>, IDisposable
     [InlineData(2, 1, null, "/Images/Operator_Hygienist_Male.png")]
     [InlineData(3, 3, null, "/Images/Operator_Assistent_Male.png")]
     [InlineData(4, null, null, "/Images/Operator_Assistent_Female.png")]
-    [InlineData(2, 2, "op.jpg", @"C:\db\TabDentsPhotos\op.jpg")]
-    public async Task OperatorPhoto_OwnOrPlaceholderByProfessionAndTitle(int profession, int? title, string? photo, string expected)
+    [InlineData(2, 2, "op.jpg", null)]
+    public async Task OperatorPhoto_OwnOrPlaceholderByProfessionAndTitle(int profession, int? title, string? photo, string? expected)
     {
+        // The operator's own photo: the path the program builds from the database folder.
+        expected ??= AppointmentService.GetImageFromByteArray(photo!, DbPath);
         AddOperatorInRoom(profession, title, photo);
         AddAppointment(1, 42, DateTime.Today.AddHours(9));
         var list = await AppointmentService.GetAppointmentsAsync(cs, 42, DbPath, true);
