@@ -86,6 +86,10 @@ namespace SelviNo
         private CancellationTokenSource _showPicturesCancellation;
         private IInputElement _lastFocusedElement;
         private Snackbar BrightnessSnackImage;
+        private readonly BarcodeReader _qrCodeReader = new BarcodeReader
+        {
+            Options = { PossibleFormats = new List<BarcodeFormat> { BarcodeFormat.QR_CODE }, TryHarder = true }
+        };
 
         public MainWindow()
         {
@@ -211,10 +215,7 @@ namespace SelviNo
             {
                 return string.Empty;
             }
-            BarcodeReader reader = new BarcodeReader();
-            reader.Options.PossibleFormats = new List<BarcodeFormat> { BarcodeFormat.QR_CODE };
-            reader.Options.TryHarder = true;
-            Result result = reader.Decode(frame);
+            Result result = _qrCodeReader.Decode(frame);
             if (result == null)
             {
                 return string.Empty;
