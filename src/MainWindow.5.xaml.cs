@@ -263,15 +263,15 @@ namespace SelviNo
                                         patient.PatientID = intPatientNumber;
                                         strQRCodeRead = strQRCodeRead.Substring(intIndex + 1);
                                         // If the remaining text has no second '/', intIndex is -1
-                                        // and AsSpan(0, -1) below throws. That lands in the
-                                        // general catch of the loop, and the loop then continues.
+                                        // and the code takes the invalid-code branch, as an
+                                        // unparsable date does.
                                         intIndex = strQRCodeRead.IndexOf('/');
 
                                         // This part of the QR code holds the patient birthdate as 'yyyyMMdd'
                                         CultureInfo provider = new CultureInfo("en-us");
                                         DateTime patientBirthDate;
                                         // Attempt to explicitly parse the date
-                                        if (DateTime.TryParseExact(strQRCodeRead.AsSpan(0, intIndex), "yyyyMMdd",
+                                        if (intIndex != -1 && DateTime.TryParseExact(strQRCodeRead.AsSpan(0, intIndex), "yyyyMMdd",
                                         provider, DateTimeStyles.None, out patientBirthDate))
                                         {
                                             if (token.IsCancellationRequested)
