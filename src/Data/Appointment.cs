@@ -106,11 +106,8 @@ namespace SelviNo.Data
                 {
                     ci = new CultureInfo("nl-NL");
                 }
-                // This getter changes the thread's current culture as a side effect; BehandelTijd
-                // reads that culture afterwards.
-                CultureInfo.CurrentCulture = ci;
-
-                return timestamp.ToLongDateString();
+                // The culture is only used for this text; the thread culture is left as it is.
+                return timestamp.ToString("D", ci);
             }
         }
         public string BehandelTijd

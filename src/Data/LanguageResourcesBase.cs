@@ -804,9 +804,8 @@ namespace SelviNo.Data
                 {
                     _culture = new CultureInfo("nl-NL");
                 }
-                // Reading this property switches the thread culture to nl-NL as a side effect,
-                // overriding what the Invoice_Language_ID setter chose.
-                CultureInfo.CurrentCulture = _culture;
+                // The culture is only passed to ToString; the thread culture stays as the
+                // Invoice_Language_ID setter chose it.
                 if (_Date == DateTime.MinValue) { return LanguageResourcesBase.Patient_BirthDate_ValidSupplierValue; }
                 return _Date.ToString("dd-MM-yyyy", _culture);
             }
@@ -846,9 +845,7 @@ namespace SelviNo.Data
                     _CurrentCultureInfo = new CultureInfo("nl-NL");
                     _Format = "dd-MM-yyyy";
                 }
-                // Like BirthDateAsString, this getter also changes the thread culture whenever it
-                // is read.
-                CultureInfo.CurrentCulture = _CurrentCultureInfo;
+                // Like BirthDateAsString, this getter leaves the thread culture as it is.
                 return _DateTime.ToString(_Format, _CurrentCultureInfo);
             }
         }

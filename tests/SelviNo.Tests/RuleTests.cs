@@ -104,11 +104,12 @@ public sealed class RuleTests : IDisposable
     [InlineData(9, "1980-03-15", "15-03-1980")]
     [InlineData(9, null, "(day-month-year)")]
     [InlineData(19, null, "(dag-maand-jaar)")]
-    public void BirthDateAsString_AlwaysDutchForm_UnsetGivesHint(int languageId, string? birth, string expected)
+    public void BirthDateAsString_AlwaysDutchForm_UnsetGivesHint_KeepsTheCulture(int languageId, string? birth, string expected)
     {
         LanguageResourcesBase.Invoice_Language_ID = languageId;
         var date = birth == null ? DateTime.MinValue : DateTime.Parse(birth, CultureInfo.InvariantCulture);
-        Assert.Equal(expected, new Patient { BirthDate = date }.BirthDateAsString);
+        var culture = CultureInfo.CurrentCulture.Name;
+        Assert.Equal((expected, culture), (new Patient { BirthDate = date }.BirthDateAsString, CultureInfo.CurrentCulture.Name));
     }
 
     [Fact]
