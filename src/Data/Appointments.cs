@@ -72,8 +72,7 @@ namespace SelviNo.Data
                 }
                 catch (Exception)
                 {
-                    // A failed connection returns a null list, whereas a failed query returns an
-                    // empty or partial list; callers must handle both.
+                    // A failed connection returns a null list, as a failed query does below.
                     return Task.FromResult<List<Appointment>>(null);
                 }
 
@@ -223,9 +222,10 @@ namespace SelviNo.Data
                 }
                 catch (Exception)
                 {
+                    // A failed query or read returns null, not the rows read so far.
+                    return Task.FromResult<List<Appointment>>(null);
                 }
 
-                // Read errors are swallowed; rows already added are still returned.
                 conn.Close();
             }
 
