@@ -220,6 +220,8 @@ namespace SelviNo.Data
                 catch (Exception ex)
                 {
                     var strFout = ex.Message;
+                    // A failed read returns no rooms, which the caller reports, not a partial list.
+                    lstKamers.Clear();
                 }
 
                 connection.Close();
