@@ -276,15 +276,17 @@ namespace SelviNo
             {
                 // Hides the password before the connection string is shown: keeps everything up to
                 // and including "Password=" (9 characters), writes "NVT;" in its place, then
-                // appends from the first "Data" onward. This assumes both keys are present and
-                // "Data" comes after the password; if "Password=" is missing, IndexOf gives -1 and
-                // the first slice starts the kept text at position 8 rather than throwing.
+                // appends from the next "Data" after it onward, or nothing when none follows. A
+                // string without "Password=" holds no password and is shown as it is.
                 string tempConnection = _currentConnection;
                 int startpoint = tempConnection.IndexOf("Password=");
-                string keepthis = tempConnection[..(startpoint + 9)];
-                startpoint = tempConnection.IndexOf("Data");
-                string keepthis2 = tempConnection.Substring(startpoint);
-                tempConnection = keepthis + "NVT;" + keepthis2;
+                if (startpoint != -1)
+                {
+                    string keepthis = tempConnection[..(startpoint + 9)];
+                    startpoint = tempConnection.IndexOf("Data", startpoint);
+                    string keepthis2 = startpoint == -1 ? string.Empty : tempConnection.Substring(startpoint);
+                    tempConnection = keepthis + "NVT;" + keepthis2;
+                }
                 MessageBox.Show($"De database met provider\n\n{tempConnection}\n\nis niet beschikbaar\n\nEr wordt getracht nogmaals te verbinden", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Warning);
                 // Despite its name this check runs synchronously on the UI thread, so the window
                 // freezes until the OLE DB open succeeds or fails. The reader only starts when

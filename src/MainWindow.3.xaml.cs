@@ -52,16 +52,20 @@ namespace SelviNo
                 if (_isDatabaseAvailable == false)
                 {
                     // Before the connection string is shown, everything between "Password=" and
-                    // the first "Data" is replaced by "NVT;". With "…Password=abc;Data Source=x"
-                    // the text becomes "…Password=NVT;Data Source=x".
+                    // the next "Data" (or the end) is replaced by "NVT;". With
+                    // "…Password=abc;Data Source=x" the text becomes "…Password=NVT;Data Source=x".
+                    // A string without "Password=" holds no password and is kept as it is.
                     int i = _currentConnection.IndexOf("Password=");
-                    string firstPart = _currentConnection.Substring(0, i + 9);
-                    i = _currentConnection.IndexOf("Data");
-                    string secondPart = _currentConnection.Substring(i);
-                    // This overwrites the field itself, so from here on _currentConnection no
-                    // longer holds the real password. Any later connection attempt needs the
-                    // string to be reloaded.
-                    _currentConnection = firstPart + "NVT;" + secondPart;
+                    if (i != -1)
+                    {
+                        string firstPart = _currentConnection.Substring(0, i + 9);
+                        i = _currentConnection.IndexOf("Data", i);
+                        string secondPart = i == -1 ? string.Empty : _currentConnection.Substring(i);
+                        // This overwrites the field itself, so from here on _currentConnection no
+                        // longer holds the real password. Any later connection attempt needs the
+                        // string to be reloaded.
+                        _currentConnection = firstPart + "NVT;" + secondPart;
+                    }
 
                     string message = string.Format("De database met provider\n\n{0}\n\nis niet beschikbaar\n\nEr is daarom geen kamer beschikbaar", _currentConnection);
                     MessageBox.Show(message, "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -101,10 +105,13 @@ namespace SelviNo
                 // This is the same password masking as in the branch above, applied when loading
                 // threw. The caught message goes to the log before any user text is built.
                 int i = _currentConnection.IndexOf("Password=");
-                string firstPart = _currentConnection.Substring(0, i + 9);
-                i = _currentConnection.IndexOf("Data");
-                string secondPart = _currentConnection.Substring(i);
-                _currentConnection = firstPart + "NVT;" + secondPart;
+                if (i != -1)
+                {
+                    string firstPart = _currentConnection.Substring(0, i + 9);
+                    i = _currentConnection.IndexOf("Data", i);
+                    string secondPart = i == -1 ? string.Empty : _currentConnection.Substring(i);
+                    _currentConnection = firstPart + "NVT;" + secondPart;
+                }
 
                 string message = string.Format("De database met provider\n\n{0}\n\nis niet beschikbaar\n\nEr is daarom geen kamer beschikbaar", _currentConnection);
                 MessageBox.Show(message, "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Warning);

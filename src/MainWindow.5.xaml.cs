@@ -932,12 +932,12 @@ namespace SelviNo
                                                     }
                                                     else
                                                     {
-                                                        // show the connection without its password
+                                                        // show the connection without its password; one without "Password=" is shown as it is
                                                         intIndex = _currentConnection.IndexOf("Password=");
-                                                        string strConnectionStart = _currentConnection.Substring(0, intIndex + 9);
-                                                        intIndex = _currentConnection.IndexOf("Data", intIndex + 1);
+                                                        string strConnectionStart = intIndex == -1 ? _currentConnection : _currentConnection.Substring(0, intIndex + 9) + "NVT;\n";
+                                                        intIndex = intIndex == -1 ? -1 : _currentConnection.IndexOf("Data", intIndex + 1);
                                                         string strConnectionEnd = intIndex == -1 ? string.Empty : _currentConnection.Substring(intIndex);
-                                                        StatusErrorLabel.Content = string.Format(LanguageResourcesBase.Error_Connection_Not_Valid, strConnectionStart + "NVT;\n" + strConnectionEnd);
+                                                        StatusErrorLabel.Content = string.Format(LanguageResourcesBase.Error_Connection_Not_Valid, strConnectionStart + strConnectionEnd);
                                                         StatusErrorLabel.HorizontalAlignment = HorizontalAlignment.Center;
                                                         StatusErrorLabel.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                                                         StatusErrorLabel.FontSize = 20;

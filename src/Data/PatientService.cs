@@ -58,7 +58,16 @@ namespace SelviNo.Data
                     }
                     catch (Exception ex)
                     {
-                        currentpatient = new Patient() { Error = string.Format(LanguageResourcesBase.Error_Connection_Not_Valid, connectionString) };
+                        // The connection is shown without its password: "NVT;" stands in for the
+                        // text from "Password=" up to the next "Data" key, or to the end.
+                        string shownConnection = connectionString;
+                        int intIndex = connectionString.IndexOf("Password=");
+                        if (intIndex != -1)
+                        {
+                            int intIndexData = connectionString.IndexOf("Data", intIndex);
+                            shownConnection = connectionString[..(intIndex + 9)] + "NVT;" + (intIndexData == -1 ? string.Empty : connectionString[intIndexData..]);
+                        }
+                        currentpatient = new Patient() { Error = string.Format(LanguageResourcesBase.Error_Connection_Not_Valid, shownConnection) };
                         return await Task.FromResult(currentpatient);
                     }
 

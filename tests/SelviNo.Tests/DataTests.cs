@@ -63,7 +63,7 @@ public sealed class DataTests : IClassFixture<PgDatabase>, IDisposable
         var down = $"Provider=SQLOLEDB;Data Source=127.0.0.1,{port};Initial Catalog=x;User Id=u;Password=p";
 
         var p = await PatientService.GetPatientAsync(new Patient { PatientID = 42 }, down, DbPath, true);
-        Assert.Equal(string.Format(LanguageResourcesBase.Error_Connection_Not_Valid, down), p.Error);
+        Assert.Equal(string.Format(LanguageResourcesBase.Error_Connection_Not_Valid, down.Replace("Password=p", "Password=NVT;")), p.Error);
         Assert.Null(await AppointmentService.GetAppointmentsAsync(down, 42, DbPath, true));
         Assert.False(await AppointmentService.SetAppointmentIn(down, 1, 0));
         Assert.Empty(await PatientService.GetAllKamers(down));
