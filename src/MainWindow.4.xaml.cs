@@ -422,8 +422,10 @@ namespace SelviNo
                         InlineUIContainer container = new InlineUIContainer(cameraImages[i]);
                         container.BaselineAlignment = BaselineAlignment.Center;
 
-                        // paragraphBefore and paragraphAfter are single Run instances created
-                        // once. Each loop pass adds the same objects to a new paragraph.
+                        // Each loop pass adds new paragraphBefore and paragraphAfter runs, as a
+                        // run can be in one paragraph only.
+                        paragraphBefore = new Run("");
+                        paragraphAfter = new Run("");
                         paragraph.Inlines.Add(paragraphBefore);
                         paragraph.Inlines.Add(container);
                         paragraph.Inlines.Add(paragraphAfter);
@@ -584,7 +586,10 @@ namespace SelviNo
                         };
                     }
 
-                    CamerasRichTextBox.Document.Blocks.Add(paragraph);
+                    // The last camera's status paragraph is already in the document when it
+                    // gave a frame.
+                    if (paragraph.Parent == null)
+                        CamerasRichTextBox.Document.Blocks.Add(paragraph);
 
                     // The captions load only when the reader exists and at least one camera
                     // produced a name, otherwise the combobox keeps a null source.

@@ -826,9 +826,9 @@ namespace SelviNo
                                                                 strHeader = "";
 
                                                                 // The appointment's paragraph was already added
-                                                                // above. The same paragraph object is added again
-                                                                // here, and again after the loop.
-                                                                ResultRichTextBox.Document.Blocks.Add(paragraph);
+                                                                // above; a paragraph can be in the document once.
+                                                                if (paragraph.Parent == null)
+                                                                    ResultRichTextBox.Document.Blocks.Add(paragraph);
                                                             }
 
                                                             if (token.IsCancellationRequested)
@@ -840,7 +840,8 @@ namespace SelviNo
                                                                 continue;
                                                             }
 
-                                                            ResultRichTextBox.Document.Blocks.Add(paragraph);
+                                                            if (paragraph.Parent == null)
+                                                                ResultRichTextBox.Document.Blocks.Add(paragraph);
                                                             ResultRichTextBox.CaretPosition = ResultRichTextBox.Document.ContentStart;
                                                             ResultRichTextBox.ScrollToHome();
                                                             ResultRichTextBox.Visibility = Visibility.Visible;
