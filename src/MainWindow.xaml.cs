@@ -305,8 +305,9 @@ namespace SelviNo
         /// <summary>
         /// Handles the end of a brightness drag by animating the slider to its final value and then
         /// pushing that value to the selected camera. _isResizing works as a reentrancy guard: a
-        /// second drag that ends while the flag is set is ignored. This handler clears the flag
-        /// only in the animation's Completed callback, so it stays set for the whole animation.
+        /// second drag that ends while the flag is set is ignored. The animation's Completed
+        /// callback clears the flag, and so does finally, as in RoundedBorderMouseDown, so an
+        /// exception or a replaced animation does not leave it set.
         /// </summary>
         private async void BrightnessSliderDragCompleted(object sender, DragCompletedEventArgs e)
         {
@@ -335,10 +336,10 @@ namespace SelviNo
                     {
                         RoutedPropertyChangedEventArgs<double> args = new RoutedPropertyChangedEventArgs<double>(slider.Value, slider.Value + e.HorizontalChange);
 
-                        // The target is the current value plus the drag's horizontal change, taken
-                        // as a fraction of the range. Example: Min 0, Max 255, Value 100, change
-                        // 20 gives 120 / 255 = 0.47, so the new value is 0 + 255 × 0.47 = 120.
-                        double wheelPercentage = (slider.Value + e.HorizontalChange) / (slider.Maximum - slider.Minimum); // Bereken het percentage van de huidige waarde
+                        // The drag has already moved the value, so the target is the current value,
+                        // taken as a fraction of the range. Example: Min -64, Max 64, Value 0 gives
+                        // 64 / 128 = 0.5, so the new value is -64 + 128 × 0.5 = 0.
+                        double wheelPercentage = (slider.Value - slider.Minimum) / (slider.Maximum - slider.Minimum); // Bereken het percentage van de huidige waarde
                         // Clamps the fraction to [0, 1] so the animation can never go past the
                         // slider's ends.
                         wheelPercentage = Math.Max(0, Math.Min(1, wheelPercentage));
@@ -416,12 +417,13 @@ namespace SelviNo
                 this.Focus();
                 StatusBar.Focus();
                 BrightnessSlider.Focus();
+                _isResizing = false;
             }
         }
 
         /// <summary>
         /// Clicking on the rounded border jumps the slider to the clicked spot with the same
-        /// animation. Unlike the drag handler, finally always clears _isResizing here.
+        /// animation. As in the drag handler, finally always clears _isResizing here.
         /// </summary>
         private async void RoundedBorderMouseDown(object sender, MouseButtonEventArgs e)
         {
