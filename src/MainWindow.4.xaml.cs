@@ -34,7 +34,7 @@ namespace SelviNo
         {
             try
             {
-                var key = Registry.CurrentUser.OpenSubKey(_registryPath + "StartUp");
+                using var key = Registry.CurrentUser.OpenSubKey(_registryPath + "StartUp");
                 string crurrentDatabaseNameAndDirectory = String.Empty;
 
                 // Without the key or the value, the default test database path below is used.
@@ -194,7 +194,8 @@ namespace SelviNo
         private static BitmapImage ConvertToBitmapImage(Image<Bgr, byte> image)
         {
             using MemoryStream memory = new MemoryStream();
-            image.ToBitmap().Save(memory, System.Drawing.Imaging.ImageFormat.Png);
+            using System.Drawing.Bitmap bitmap = image.ToBitmap();
+            bitmap.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
             // Rewinds the stream after writing so the decoder reads the PNG from its start.
             memory.Position = 0;
             BitmapImage bitmapimage = new BitmapImage();
@@ -224,7 +225,9 @@ namespace SelviNo
 
         private static System.Drawing.Image ConvertToDrawingImage(BitmapImage bitmapImage)
         {
-            using MemoryStream memory = new MemoryStream();
+            // Not disposed here: GDI+ reads the returned image from this stream for as long as the
+            // image lives.
+            MemoryStream memory = new MemoryStream();
             PngBitmapEncoder encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmapImage));
             encoder.Save(memory);
