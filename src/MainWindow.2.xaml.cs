@@ -222,7 +222,7 @@ namespace SelviNo
             {
                 // Saves the settings-step height of row 3 before the layout switches to the reader
                 // step, so the next settings session can restore it.
-                var regTser = Registry.CurrentUser.CreateSubKey(_registryPath + "QRCodeReader");
+                using var regTser = Registry.CurrentUser.CreateSubKey(_registryPath + "QRCodeReader");
                 regTser?.SetValue("SplitterHorizontalHeightStepSettings", GridMain.RowDefinitions[3].ActualHeight);
             }
             catch (Exception ex)

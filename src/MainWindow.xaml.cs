@@ -671,7 +671,7 @@ namespace SelviNo
 
                     // One frame is read as a check: slider settings are applied only when the
                     // camera actually returns an image.
-                    Mat image = new Mat();
+                    using Mat image = new Mat();
 
                     if (this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] != null && this.videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened)
                     {
