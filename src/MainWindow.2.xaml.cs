@@ -187,7 +187,7 @@ namespace SelviNo
         {
             _isLoading = true;
         }
-        void InloggenClick(object sender, RoutedEventArgs e)
+        async void InloggenClick(object sender, RoutedEventArgs e)
         {
             resizeDelayTimer.Stop();
             // Removing before adding keeps exactly one Tick handler however many times this runs;
@@ -382,13 +382,10 @@ namespace SelviNo
 
             try
             {
-                // The camera-unavailable branch below can only run if the capture is closed
-                // between the two identical checks. A closed or missing capture at the outer check
-                // skips both branches and the reader still starts; only an exception takes the
-                // error path.
-                if (videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] != null && videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened)
+                // A closed or missing capture takes the camera-unavailable branch below, and the
+                // reader does not start.
                 {
-                    Mat frame = new Mat();
+                    using Mat frame = new Mat();
                     if (videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] != null && videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened)
                     {
                         ;
@@ -407,9 +404,9 @@ namespace SelviNo
                         PatientImage.Source = new BitmapImage(new Uri("/images/dome_camera_256.png", UriKind.Relative));
                         PatientImage.Visibility = Visibility.Visible;
 
-                        // Blocks the UI thread for one second; because of this the placeholder
-                        // images and status text only appear once the message box is shown.
-                        Thread.Sleep(1000);
+                        // Waits one second without blocking the UI thread, so the placeholder
+                        // images and status text show before the message box.
+                        await Task.Delay(1000);
                         HideWaitingProgressBar();
                         MessageBox.Show("De camera is niet beschikbaar. Probeer een andere camera.", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
@@ -431,7 +428,7 @@ namespace SelviNo
                 PatientImage.Source = new BitmapImage(new Uri("/images/dome_camera_256.png", UriKind.Relative));
                 PatientImage.Visibility = Visibility.Visible;
 
-                Thread.Sleep(1000);
+                await Task.Delay(1000);
                 HideWaitingProgressBar();
                 MessageBox.Show(ex.Message + Environment.NewLine + "De camera is niet beschikbaar. Probeer een andere camera.", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

@@ -1184,11 +1184,11 @@ namespace SelviNo
                     StatusText.UpdateLayout();
                     PatientImage.Source = new BitmapImage(new Uri("/images/dome_camera_256.png", UriKind.RelativeOrAbsolute));
                     PatientImage.Visibility = Visibility.Visible;
-                    // Thread.Sleep blocks the UI thread for 2 s in total, so the "camera not
-                    // available" screen shows as a frozen pause.
-                    System.Threading.Thread.Sleep(1000);
+                    // Waits 2 s in total without blocking the UI thread, so the "camera not
+                    // available" screen is drawn and the window still responds.
+                    await Task.Delay(1000);
                     HideWaitingProgressBar();
-                    System.Threading.Thread.Sleep(1000);
+                    await Task.Delay(1000);
                     HideWaitingProgressBar();
                     return string.Empty;
                 }
@@ -1221,9 +1221,9 @@ namespace SelviNo
                     StatusText.UpdateLayout();
                     PatientImage.Source = new BitmapImage(new Uri("/images/dome_camera_256.png", UriKind.RelativeOrAbsolute));
                     PatientImage.Visibility = Visibility.Visible;
-                    System.Threading.Thread.Sleep(1000);
+                    await Task.Delay(1000);
                     HideWaitingProgressBar();
-                    System.Threading.Thread.Sleep(1000);
+                    await Task.Delay(1000);
                     HideWaitingProgressBar();
                 }
                 return string.Empty;
