@@ -285,7 +285,7 @@ namespace SelviNo
                             else
                             {
                                 SafeLog("RefreshTestPicture: frame.IsEmpty 3");
-                                label += $"Camera {i + 1} beschikbaar niet gevonden";
+                                label += $"Camera {i + 1} beschikbaar niet gevonden - ";
                             }
                         }
                     }
@@ -298,8 +298,8 @@ namespace SelviNo
 
                 if (!string.IsNullOrEmpty(labelError))
                 {
-                    // Removes the trailing space of the last " - " separator, leaving the dash.
-                    // The same applies to label below.
+                    // Removes "- " of the last " - " separator, so each entry, the "not found"
+                    // ones included, ends in one. The same applies to label below.
                     labelError = labelError.Substring(0, labelError.Length - 2);
                     StatusBarCameraLabelError.Content = labelError;
                     StatusbarCameraStatusImageError.Visibility = System.Windows.Visibility.Visible;
@@ -370,12 +370,12 @@ namespace SelviNo
                 // surrounding ellipse.
                 double radius = (130 / 2) - 1.5; // 130 -  (PenWidth of 3 / 2) // 65 - 1.5
 
-                // Clamping to exactly 360 makes the start and end points coincide. WPF draws
-                // nothing for an ArcSegment whose end equals its start, so a full sweep ends with
-                // an empty arc rather than a closed ring.
+                // Clamping just below 360 keeps the end point apart from the start point. WPF
+                // draws nothing for an ArcSegment whose end equals its start, so a full sweep
+                // ends with an almost closed ring.
                 if (Value > 359)
                 {
-                    Value = 360;
+                    Value = 359.99;
                 }
 
                 // Value is treated as degrees out of 360, so this maps it to 0–360. For example,
@@ -474,8 +474,8 @@ namespace SelviNo
 
                         int delay;
                         // Runs one step past 360, because the check is <= and the increment comes
-                        // after it. FillCircle clamps any value above 359 to 360, so the overshoot
-                        // still draws a full circle.
+                        // after it. FillCircle clamps any value above 359 to just below 360, so
+                        // the overshoot still draws a full circle.
                         while (_circleWaitingInSeconds <= 360)
                         {
                             if (_isResizing)
@@ -571,7 +571,7 @@ namespace SelviNo
             catch (Exception ex)
             {
                 SafeLog("ShowWaitingCircle: " + ex.Message);
-                ProgressPercentageText.Text = OptionsDurationCombobox.ToString();
+                ProgressPercentageText.Text = OptionsDurationCombobox.SelectedIndex.ToString();
             }
 
             // On resize or close the progress visuals are left as they are. Only a normal finish
