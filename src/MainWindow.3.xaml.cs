@@ -187,8 +187,8 @@ namespace SelviNo
             }
 
             // The label is removed from the panel so that the panel holds only the checkboxes
-            // added below. The named field still refers to it, and later lines change its text and
-            // visibility.
+            // added below. The named field still refers to it, and it is put back at the top of
+            // the panel where it is made visible.
             foreach (UIElement child in StackPanelPracticesAvailable.Children.Cast<UIElement>().ToList())
             {
                 if (child is Label label && label.Name == "SelectCheckOnPracticeLabel")
@@ -227,10 +227,10 @@ namespace SelviNo
                         // compares trimmed names.
                         checkBox.Content = kamer.Room_Description_English;
                         checkBox.Margin = new System.Windows.Thickness(5);
-                        // The previous selection is restored with a substring test on the joined
-                        // string, so a name contained in a longer checked name also counts as
-                        // checked.
-                        bool isChecked = _practicesChecked.Contains(kamer.Room_Description_English);
+                        // The previous selection is restored by looking for the whole name between
+                        // " en " separators in the joined string, so a name contained in a longer
+                        // checked name does not count as checked.
+                        bool isChecked = (" en " + _practicesChecked + " en ").Contains(" en " + kamer.Room_Description_English + " en ");
                         checkBox.IsChecked = isChecked;
                         checkBox.FontSize = 16;
                         checkBox.Checked += CheckBoxChecked;
@@ -338,6 +338,7 @@ namespace SelviNo
                 {
                     // The label is shown only when every room has a location, so the checkboxes
                     // can be used.
+                    StackPanelPracticesAvailable.Children.Insert(0, SelectCheckOnPracticeLabel);
                     SelectCheckOnPracticeLabel.Visibility = Visibility.Visible;
                 }
 
