@@ -722,11 +722,15 @@ namespace SelviNo
                 PlaceholderImage.Visibility = Visibility.Visible;
                 PlaceholderImage.Source = new BitmapImage(new Uri("pack://application:,,,/images/dome_camera_512.png", UriKind.RelativeOrAbsolute));
                 var fadeInStoryboard = (Storyboard)FindResource("FadeInDesktop");
-                fadeInStoryboard.Completed += (s, e) =>
+                // The handler removes itself, so handlers do not pile up on the shared storyboard.
+                EventHandler fadedIn = null;
+                fadedIn = (s, e) =>
                 {
+                    fadeInStoryboard.Completed -= fadedIn;
                     GridDesktop.Visibility = Visibility.Visible;
                     GridDesktop.Opacity = 1.0;
                 };
+                fadeInStoryboard.Completed += fadedIn;
                 fadeInStoryboard.Begin();
 
                 StatusText.Text = string.Format(LanguageResourcesBase.ScanStarted, " - 2 / 5");

@@ -195,10 +195,12 @@ namespace SelviNo
 
                                 GridDesktop.Opacity = 1;
                                 var _FadeOutDesktop = (Storyboard)base.FindResource("FadeOutDesktop");
-                                // A new Completed handler is added to the shared storyboard
-                                // resource each time, so handlers pile up over repeated scans.
-                                // Each one sets the desktop hidden and transparent.
-                                _FadeOutDesktop.Completed += (s, e) => { GridDesktop.Visibility = Visibility.Hidden; GridDesktop.Opacity = 0; };
+                                // The Completed handler on the shared storyboard resource removes
+                                // itself, so handlers do not pile up over repeated scans. It sets
+                                // the desktop hidden and transparent.
+                                EventHandler fadedOut = null;
+                                fadedOut = (s, e) => { _FadeOutDesktop.Completed -= fadedOut; GridDesktop.Visibility = Visibility.Hidden; GridDesktop.Opacity = 0; };
+                                _FadeOutDesktop.Completed += fadedOut;
                                 _FadeOutDesktop.Begin();
                                 await Task.Delay(1000, token);
 
@@ -1074,7 +1076,9 @@ namespace SelviNo
                                 {
                                     GridDesktop.Opacity = 1;
                                     var _FadeOutDesktop = (Storyboard)base.FindResource("FadeOutDesktop");
-                                    _FadeOutDesktop.Completed += (s, e) => { GridDesktop.Visibility = Visibility.Hidden; GridDesktop.Opacity = 0; };
+                                    EventHandler fadedOut = null;
+                                    fadedOut = (s, e) => { _FadeOutDesktop.Completed -= fadedOut; GridDesktop.Visibility = Visibility.Hidden; GridDesktop.Opacity = 0; };
+                                    _FadeOutDesktop.Completed += fadedOut;
                                     _FadeOutDesktop.Begin();
                                     await Task.Delay(1000, token);
                                     // The placeholder is collapsed only after the fade-out, so the
@@ -1087,7 +1091,9 @@ namespace SelviNo
                                     DeskTopImage.Visibility = Visibility.Visible;
 
                                     var _FadeInDesktop = (Storyboard)FindResource("FadeInDesktop");
-                                    _FadeInDesktop.Completed += (s, e) => { GridDesktop.Visibility = Visibility.Visible; GridDesktop.Opacity = 1; };
+                                    EventHandler fadedIn = null;
+                                    fadedIn = (s, e) => { _FadeInDesktop.Completed -= fadedIn; GridDesktop.Visibility = Visibility.Visible; GridDesktop.Opacity = 1; };
+                                    _FadeInDesktop.Completed += fadedIn;
                                     _FadeInDesktop.Begin();
                                     await Task.Delay(1000, token);
 
