@@ -333,6 +333,9 @@ namespace SelviNo
 
                                     try
                                     {
+                                        // Each camera starts from zero, so a failed sweep keeps no
+                                        // values of the camera before it.
+                                        currentBrightness = 0; minBrightness = 0; maxBrightness = 0;
                                         currentBrightness = videoCaptures[i].Get(CapProp.Brightness);
 
                                         // Sweeps brightness from 0 to 255 in steps of 5. 255 is
@@ -358,8 +361,9 @@ namespace SelviNo
                                         {
                                             ResultWelcomeText.Text = ex.Message;
                                             // Only outside production does a failed sweep force a
-                                            // 0 to 1 range. In production the range values from
-                                            // the previous camera stay in place.
+                                            // 0 to 1 range. In production the range keeps what was
+                                            // read before the failure, else 0 to 0, which leaves
+                                            // the brightness to the pc.
                                             minBrightness = 0;
                                             maxBrightness = 1;
                                         }
