@@ -121,11 +121,11 @@ namespace SelviNo
                 {
                     _isProduction = false;
                     if (crurrentDatabaseNameAndDirectory.Contains("MeldaVik.mdb"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\TabDents.mdb", @"\");
+                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVik.mdb", @"\");
                     else if (crurrentDatabaseNameAndDirectory.Contains("MeldaVik.accdb"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\TabDents.accdb", @"\");
+                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVik.accdb", @"\");
                     else if (crurrentDatabaseNameAndDirectory.Contains("MeldaVikSQL.mdf"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\TabDentsSQL.mdf", @"\");
+                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVikSQL.mdf", @"\");
                     else
                         _crentPathDatabase = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\TabDents\Database Test\";
                 }
@@ -133,13 +133,14 @@ namespace SelviNo
                 {
                     _isProduction = true;
                     if (crurrentDatabaseNameAndDirectory.Contains("MeldaVik.mdb"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\TabDents.mdb", @"\");
+                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVik.mdb", @"\");
                     else if (crurrentDatabaseNameAndDirectory.Contains("MeldaVik.accdb"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\TabDents.accdb", @"\");
+                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVik.accdb", @"\");
                     else if (crurrentDatabaseNameAndDirectory.Contains("MeldaVikSQL.mdf"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\TabDentsSQL.mdf", @"\");
+                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVikSQL.mdf", @"\");
                     else
-                        _crentPathDatabase = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\TabDents\Database Test\";
+                        // Another production database name: its own folder, not the test folder.
+                        _crentPathDatabase = Path.GetDirectoryName(crurrentDatabaseNameAndDirectory) + @"\";
                 }
 
                 if (_isProduction)
