@@ -298,8 +298,8 @@ namespace SelviNo
 
                 if (!string.IsNullOrEmpty(labelError))
                 {
-                    // Removes "- " of the last " - " separator, so each entry, the "not found"
-                    // ones included, ends in one. The same applies to label below.
+                    // Every entry, the "not found" ones included, ends in " - "; this cuts "- "
+                    // off the last one. The same applies to label below.
                     labelError = labelError.Substring(0, labelError.Length - 2);
                     StatusBarCameraLabelError.Content = labelError;
                     StatusbarCameraStatusImageError.Visibility = System.Windows.Visibility.Visible;
