@@ -1,4 +1,4 @@
-// The controls that RefreshTestPicture (MainWindow.6.xaml.cs) builds, with only the members it uses.
+// The controls that RefreshTestPicture (MainWindow.TestPictureAndCountdown.cs) builds, with only the members it uses.
 using System.Windows.Controls;
 
 namespace SelviNo
