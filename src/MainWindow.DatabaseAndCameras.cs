@@ -35,7 +35,7 @@ namespace SelviNo
             try
             {
                 using var key = Registry.CurrentUser.OpenSubKey(_registryPath + "StartUp");
-                string crurrentDatabaseNameAndDirectory = String.Empty;
+                string currentDatabaseNameAndDirectory = String.Empty;
 
                 // Without the key or the value, the default test database path below is used.
                 if (key != null && key.GetValue("DatabaseNameAndDirectory") != null)
@@ -99,7 +99,7 @@ namespace SelviNo
                             {
                                 _currentConnection = @"Provider=Microsoft.ACE.OLEDB.12.0;User Id=admin;Password=;Data Source=" + database;
                             }
-                            crurrentDatabaseNameAndDirectory = database;
+                            currentDatabaseNameAndDirectory = database;
                         }
                     }
                 }
@@ -107,40 +107,40 @@ namespace SelviNo
                 {
                     // With no registry entry, the database is taken from a fixed path under the
                     // user's AppData.
-                    crurrentDatabaseNameAndDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\TabDents\Database Test\MeldaVik.mdb";
-                    _currentConnection = @"Provider=Microsoft.ACE.OLEDB.12.0;User Id=admin;Password=;Data Source=" + crurrentDatabaseNameAndDirectory;
+                    currentDatabaseNameAndDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\TabDents\Database Test\MeldaVik.mdb";
+                    _currentConnection = @"Provider=Microsoft.ACE.OLEDB.12.0;User Id=admin;Password=;Data Source=" + currentDatabaseNameAndDirectory;
                 }
 
-                _currentDatabaseNameAndDirectory = crurrentDatabaseNameAndDirectory;
+                _currentDatabaseNameAndDirectory = currentDatabaseNameAndDirectory;
                 if (_currentDatabaseNameAndDirectory.Contains("MeldaVikSQL.mdf"))
                     _currentDatabaseNameAndDirectory = _currentDatabaseNameAndDirectory.Replace(@"\TabDentsSQL.mdf", @"\TabDentsSQL.ini");
 
                 // Test or production is decided only by whether the path contains "Test", and the
                 // match is case-sensitive.
-                if (crurrentDatabaseNameAndDirectory.Contains("Test"))
+                if (currentDatabaseNameAndDirectory.Contains("Test"))
                 {
                     _isProduction = false;
-                    if (crurrentDatabaseNameAndDirectory.Contains("MeldaVik.mdb"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVik.mdb", @"\");
-                    else if (crurrentDatabaseNameAndDirectory.Contains("MeldaVik.accdb"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVik.accdb", @"\");
-                    else if (crurrentDatabaseNameAndDirectory.Contains("MeldaVikSQL.mdf"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVikSQL.mdf", @"\");
+                    if (currentDatabaseNameAndDirectory.Contains("MeldaVik.mdb"))
+                        _currentPathDatabase = currentDatabaseNameAndDirectory.Replace(@"\MeldaVik.mdb", @"\");
+                    else if (currentDatabaseNameAndDirectory.Contains("MeldaVik.accdb"))
+                        _currentPathDatabase = currentDatabaseNameAndDirectory.Replace(@"\MeldaVik.accdb", @"\");
+                    else if (currentDatabaseNameAndDirectory.Contains("MeldaVikSQL.mdf"))
+                        _currentPathDatabase = currentDatabaseNameAndDirectory.Replace(@"\MeldaVikSQL.mdf", @"\");
                     else
-                        _crentPathDatabase = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\TabDents\Database Test\";
+                        _currentPathDatabase = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\TabDents\Database Test\";
                 }
                 else
                 {
                     _isProduction = true;
-                    if (crurrentDatabaseNameAndDirectory.Contains("MeldaVik.mdb"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVik.mdb", @"\");
-                    else if (crurrentDatabaseNameAndDirectory.Contains("MeldaVik.accdb"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVik.accdb", @"\");
-                    else if (crurrentDatabaseNameAndDirectory.Contains("MeldaVikSQL.mdf"))
-                        _crentPathDatabase = crurrentDatabaseNameAndDirectory.Replace(@"\MeldaVikSQL.mdf", @"\");
+                    if (currentDatabaseNameAndDirectory.Contains("MeldaVik.mdb"))
+                        _currentPathDatabase = currentDatabaseNameAndDirectory.Replace(@"\MeldaVik.mdb", @"\");
+                    else if (currentDatabaseNameAndDirectory.Contains("MeldaVik.accdb"))
+                        _currentPathDatabase = currentDatabaseNameAndDirectory.Replace(@"\MeldaVik.accdb", @"\");
+                    else if (currentDatabaseNameAndDirectory.Contains("MeldaVikSQL.mdf"))
+                        _currentPathDatabase = currentDatabaseNameAndDirectory.Replace(@"\MeldaVikSQL.mdf", @"\");
                     else
                         // Another production database name: its own folder, not the test folder.
-                        _crentPathDatabase = Path.GetDirectoryName(crurrentDatabaseNameAndDirectory) + @"\";
+                        _currentPathDatabase = Path.GetDirectoryName(currentDatabaseNameAndDirectory) + @"\";
                 }
 
                 if (_isProduction)
@@ -179,10 +179,10 @@ namespace SelviNo
                 version.Revision
             ];
 
-            var lastIngTokenIndex = maxTokens;
-            while (lastIngTokenIndex > minTokens && tokens[lastIngTokenIndex - 1] == 0)
-                lastIngTokenIndex -= 1;
-            string stringVersion = string.Join(".", tokens.Take(lastIngTokenIndex));
+            var lastTokenIndex = maxTokens;
+            while (lastTokenIndex > minTokens && tokens[lastTokenIndex - 1] == 0)
+                lastTokenIndex -= 1;
+            string stringVersion = string.Join(".", tokens.Take(lastTokenIndex));
 
             return stringVersion;
         }
@@ -612,14 +612,14 @@ namespace SelviNo
                     CamerasRichTextBox.IsEnabled = true;
                     CamerasRichTextBox.ScrollToHome();
 
-                    int camerasManifold = CameraCombobox.Items.Count;
+                    int cameraCount = CameraCombobox.Items.Count;
                     // Keeps the selection within the combobox. For example, 3 items with index 5
                     // become index 2, and an empty list gives index 0, or -1 when the index was
                     // positive.
-                    if (camerasManifold <= _cameraComboboxListindex)
+                    if (cameraCount <= _cameraComboboxListindex)
                     {
                         if (_cameraComboboxListindex > 0)
-                            _cameraComboboxListindex = camerasManifold - 1;
+                            _cameraComboboxListindex = cameraCount - 1;
                         else
                             _cameraComboboxListindex = 0;
                     }

@@ -74,9 +74,9 @@ namespace SelviNo
             /// </summary>
             private static bool _isProduction = true; // Set this to true or false based on environment
 
-            public static void Initialize(bool _isProduction)
+            public static void Initialize(bool isProduction)
             {
-                Logger._isProduction = _isProduction;
+                Logger._isProduction = isProduction;
                 // Logs go under the roaming application data folder; the directory is created if
                 // absent.
                 _logDirectory = Path.Combine(

@@ -194,14 +194,14 @@ namespace SelviNo
 
 
                                 GridDesktop.Opacity = 1;
-                                var _FadeOutDesktop = (Storyboard)base.FindResource("FadeOutDesktop");
+                                var fadeOutDesktop = (Storyboard)base.FindResource("FadeOutDesktop");
                                 // The Completed handler on the shared storyboard resource removes
                                 // itself, so handlers do not pile up over repeated scans. It sets
                                 // the desktop hidden and transparent.
                                 EventHandler fadedOut = null;
-                                fadedOut = (s, e) => { _FadeOutDesktop.Completed -= fadedOut; GridDesktop.Visibility = Visibility.Hidden; GridDesktop.Opacity = 0; };
-                                _FadeOutDesktop.Completed += fadedOut;
-                                _FadeOutDesktop.Begin();
+                                fadedOut = (s, e) => { fadeOutDesktop.Completed -= fadedOut; GridDesktop.Visibility = Visibility.Hidden; GridDesktop.Opacity = 0; };
+                                fadeOutDesktop.Completed += fadedOut;
+                                fadeOutDesktop.Begin();
                                 await Task.Delay(1000, token);
 
                                 // Collapsed is set straight after the 1 s wait, without waiting
@@ -302,7 +302,7 @@ namespace SelviNo
                                                 // the rest of the flow uses. A lookup failure is
                                                 // reported in patient.Error rather than by an
                                                 // exception.
-                                                patient = await PatientService.GetPatientAsync(patient, _currentConnection, _crentPathDatabase, _isSQLServer);
+                                                patient = await PatientService.GetPatientAsync(patient, _currentConnection, _currentPathDatabase, _isSQLServer);
 
                                                 if (token.IsCancellationRequested)
                                                 {
@@ -401,15 +401,15 @@ namespace SelviNo
                                                                 if (!string.IsNullOrEmpty(patient.PhotoEnFaceAsByteArray))
                                                                 {
                                                                     Image patientUsagePicture = new Image();
-                                                                    System.Drawing.Image patientOrginalPicture = null;
+                                                                    System.Drawing.Image patientOriginalPicture = null;
 
                                                                     // Only a path containing the database folder is read
                                                                     // from disk. Any other value is not loaded, and the
                                                                     // generic portrait is shown instead.
-                                                                    if (!patient.PhotoEnFaceAsByteArray.Contains(_crentPathDatabase))
+                                                                    if (!patient.PhotoEnFaceAsByteArray.Contains(_currentPathDatabase))
                                                                     {
-                                                                        patientOrginalPicture = ConvertToDrawingImage(new BitmapImage(new Uri("pack://application:,,,/images/photo_portrait_256.png", UriKind.RelativeOrAbsolute)));
-                                                                        PatientImage.Source = ConvertToBitmapImage(patientOrginalPicture); 
+                                                                        patientOriginalPicture = ConvertToDrawingImage(new BitmapImage(new Uri("pack://application:,,,/images/photo_portrait_256.png", UriKind.RelativeOrAbsolute)));
+                                                                        PatientImage.Source = ConvertToBitmapImage(patientOriginalPicture); 
                                                                     }
                                                                     else
                                                                     {
@@ -418,8 +418,8 @@ namespace SelviNo
                                                                         // stream is disposed.
                                                                         using (MemoryStream mStream = new MemoryStream(File.ReadAllBytes(patient.PhotoEnFaceAsByteArray)))
                                                                         {
-                                                                            patientOrginalPicture = System.Drawing.Image.FromStream(mStream);
-                                                                            PatientImage.Source = ConvertToBitmapImage(patientOrginalPicture); 
+                                                                            patientOriginalPicture = System.Drawing.Image.FromStream(mStream);
+                                                                            PatientImage.Source = ConvertToBitmapImage(patientOriginalPicture); 
                                                                         }
                                                                     }
 
@@ -475,7 +475,7 @@ namespace SelviNo
                                                     // A null result means the appointment query failed,
                                                     // which the else branch reports as a connection
                                                     // error. An empty list means no appointments.
-                                                    this.Appointments = await AppointmentService.GetAppointmentsAsync(_currentConnection, patient.PatientID, _crentPathDatabase, _isSQLServer); // retrieve a list of Appointment object
+                                                    this.Appointments = await AppointmentService.GetAppointmentsAsync(_currentConnection, patient.PatientID, _currentPathDatabase, _isSQLServer); // retrieve a list of Appointment object
                                                     if (this.Appointments != null)
                                                     {
                                                         if (token.IsCancellationRequested)
@@ -601,7 +601,7 @@ namespace SelviNo
                                                                 paragraph = new Paragraph();
                                                                 Run runSpace1 = new Run(" ");
                                                                 Run runSpace2 = new Run("    ");
-                                                                string str1 = string.Format(LanguageResourcesBase.Appointments_Operator, appointment.Behandelaar) + "\n";
+                                                                string operatorText = string.Format(LanguageResourcesBase.Appointments_Operator, appointment.Behandelaar) + "\n";
 
                                                                 if (_useOperatorPicture && appointment.OperatorPhotoEnfacePathAsString != null)
                                                                 {
@@ -610,23 +610,23 @@ namespace SelviNo
                                                                         if (!string.IsNullOrEmpty(appointment.OperatorPhotoEnfacePathAsString))
                                                                         {
                                                                             Image operatorUsagePicture = new Image();
-                                                                            System.Drawing.Image operatorOrginalPicture = null;
+                                                                            System.Drawing.Image operatorOriginalPicture = null;
 
                                                                             // A path outside the database folder is treated as a
                                                                             // packed application resource and prefixed with the
                                                                             // pack URI root. A path inside the folder is read
                                                                             // from disk.
-                                                                            if (!appointment.OperatorPhotoEnfacePathAsString.Contains(_crentPathDatabase))
+                                                                            if (!appointment.OperatorPhotoEnfacePathAsString.Contains(_currentPathDatabase))
                                                                             {
-                                                                                operatorOrginalPicture = ConvertToDrawingImage(new BitmapImage(new Uri("pack://application:,,," + appointment.OperatorPhotoEnfacePathAsString, UriKind.RelativeOrAbsolute)));
-                                                                                operatorUsagePicture.Source = ConvertToBitmapImage(operatorOrginalPicture);
+                                                                                operatorOriginalPicture = ConvertToDrawingImage(new BitmapImage(new Uri("pack://application:,,," + appointment.OperatorPhotoEnfacePathAsString, UriKind.RelativeOrAbsolute)));
+                                                                                operatorUsagePicture.Source = ConvertToBitmapImage(operatorOriginalPicture);
                                                                             }
                                                                             else
                                                                             {
                                                                                 using (MemoryStream mStream = new MemoryStream(File.ReadAllBytes(appointment.OperatorPhotoEnfacePathAsString)))
                                                                                 {
-                                                                                    operatorOrginalPicture = System.Drawing.Image.FromStream(mStream);
-                                                                                    operatorUsagePicture.Source = ConvertToBitmapImage(operatorOrginalPicture);
+                                                                                    operatorOriginalPicture = System.Drawing.Image.FromStream(mStream);
+                                                                                    operatorUsagePicture.Source = ConvertToBitmapImage(operatorOriginalPicture);
                                                                                 }
                                                                             }
                                                                             operatorUsagePicture.HorizontalAlignment = HorizontalAlignment.Center;
@@ -672,7 +672,7 @@ namespace SelviNo
                                                                     continue;
                                                                 }
                                                                 
-                                                                Run runOperator = new Run(str1);
+                                                                Run runOperator = new Run(operatorText);
                                                                 runOperator.FontSize = 20;
                                                                 runOperator.Foreground = new SolidColorBrush(Colors.DarkBlue);
                                                                 paragraph.Inlines.Add(runOperator);
@@ -1075,11 +1075,11 @@ namespace SelviNo
                                 else if (SecondScan)
                                 {
                                     GridDesktop.Opacity = 1;
-                                    var _FadeOutDesktop = (Storyboard)base.FindResource("FadeOutDesktop");
+                                    var fadeOutDesktop = (Storyboard)base.FindResource("FadeOutDesktop");
                                     EventHandler fadedOut = null;
-                                    fadedOut = (s, e) => { _FadeOutDesktop.Completed -= fadedOut; GridDesktop.Visibility = Visibility.Hidden; GridDesktop.Opacity = 0; };
-                                    _FadeOutDesktop.Completed += fadedOut;
-                                    _FadeOutDesktop.Begin();
+                                    fadedOut = (s, e) => { fadeOutDesktop.Completed -= fadedOut; GridDesktop.Visibility = Visibility.Hidden; GridDesktop.Opacity = 0; };
+                                    fadeOutDesktop.Completed += fadedOut;
+                                    fadeOutDesktop.Begin();
                                     await Task.Delay(1000, token);
                                     // The placeholder is collapsed only after the fade-out, so the
                                     // switch to the camera picture does not flash.
@@ -1090,11 +1090,11 @@ namespace SelviNo
                                     GridDesktop.Visibility = Visibility.Visible;
                                     DeskTopImage.Visibility = Visibility.Visible;
 
-                                    var _FadeInDesktop = (Storyboard)FindResource("FadeInDesktop");
+                                    var fadeInDesktop = (Storyboard)FindResource("FadeInDesktop");
                                     EventHandler fadedIn = null;
-                                    fadedIn = (s, e) => { _FadeInDesktop.Completed -= fadedIn; GridDesktop.Visibility = Visibility.Visible; GridDesktop.Opacity = 1; };
-                                    _FadeInDesktop.Completed += fadedIn;
-                                    _FadeInDesktop.Begin();
+                                    fadedIn = (s, e) => { fadeInDesktop.Completed -= fadedIn; GridDesktop.Visibility = Visibility.Visible; GridDesktop.Opacity = 1; };
+                                    fadeInDesktop.Completed += fadedIn;
+                                    fadeInDesktop.Begin();
                                     await Task.Delay(1000, token);
 
                                     // must be below DeskTopImage.Source = null; else the canvas will not be removed

@@ -79,15 +79,15 @@ namespace SelviNo
                     paragraph.Inlines.Add(run);
                     // These ranges come from the result box's selection, not from the paragraph
                     // being built, so the runs keep their own font sizes of 20 and 18.
-                    TextRange textRange3x = new TextRange(ResultRichTextBox.Selection.Start, ResultRichTextBox.Selection.End);
-                    textRange3x.ApplyPropertyValue(TextElement.FontSizeProperty, (double)20);
+                    TextRange textRange = new TextRange(ResultRichTextBox.Selection.Start, ResultRichTextBox.Selection.End);
+                    textRange.ApplyPropertyValue(TextElement.FontSizeProperty, (double)20);
                     run = new(LanguageResourcesBase.Practice_NoLocation);
                     run.FontSize = 18;
                     run.FontStyle = FontStyles.Italic;
                     run.Foreground = new SolidColorBrush(Colors.Red);
                     paragraph.Inlines.Add(run);
-                    textRange3x = new TextRange(ResultRichTextBox.Selection.Start, ResultRichTextBox.Selection.End);
-                    textRange3x.ApplyPropertyValue(TextElement.FontSizeProperty, (double)20);
+                    textRange = new TextRange(ResultRichTextBox.Selection.Start, ResultRichTextBox.Selection.End);
+                    textRange.ApplyPropertyValue(TextElement.FontSizeProperty, (double)20);
                     SettingsRichTextBox.Document.Blocks.Add(paragraph);
                     SettingsRichTextBox.Visibility = Visibility.Visible;
                     InloggenButton.IsEnabled = false;
@@ -222,8 +222,8 @@ namespace SelviNo
             {
                 // Saves the settings-step height of row 3 before the layout switches to the reader
                 // step, so the next settings session can restore it.
-                using var regTser = Registry.CurrentUser.CreateSubKey(_registryPath + "QRCodeReader");
-                regTser?.SetValue("SplitterHorizontalHeightStepSettings", GridMain.RowDefinitions[3].ActualHeight);
+                using var registryKey = Registry.CurrentUser.CreateSubKey(_registryPath + "QRCodeReader");
+                registryKey?.SetValue("SplitterHorizontalHeightStepSettings", GridMain.RowDefinitions[3].ActualHeight);
             }
             catch (Exception ex)
             {

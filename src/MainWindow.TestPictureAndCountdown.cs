@@ -51,7 +51,7 @@ namespace SelviNo
 
                 string label = string.Empty;
                 string labelError = string.Empty;
-                int _CamerasEnabled = 0;
+                int camerasEnabled = 0;
                 for (int i = 0; i < AvailableCameras.Count; i++)
                 {
                     if (token.IsCancellationRequested)
@@ -81,8 +81,8 @@ namespace SelviNo
                             // _availableCamera2CaptureID maps the index in AvailableCameras to the
                             // key in videoCaptures, so the list position and the capture key can
                             // differ.
-                            VideoCapture _capture = videoCaptures[_availableCamera2CaptureID[i]];
-                            if (_capture != null && _capture.IsOpened)
+                            VideoCapture capture = videoCaptures[_availableCamera2CaptureID[i]];
+                            if (capture != null && capture.IsOpened)
                             {
                                 // Each awaited delay gives the dispatcher a turn and also throws
                                 // if the token is cancelled. The outer catch turns that into the
@@ -93,7 +93,7 @@ namespace SelviNo
                                     return string.Empty;
                                 }
 
-                                _capture.Read(frame);
+                                capture.Read(frame);
                                 await Task.Delay(1, token);
                                 if (frame != null && !frame.IsEmpty && !token.IsCancellationRequested)
                                 {
@@ -182,7 +182,7 @@ namespace SelviNo
                                     else
                                     {
                                         label += $"Camera {i + 1} beschikbaar - ";
-                                        _CamerasEnabled++;
+                                        camerasEnabled++;
                                     }
 
                                     // Update de tekst in de RichTextBox
@@ -206,16 +206,16 @@ namespace SelviNo
                                                             int length = run.Text.Length; // naar de lengte van het te kleuren deel
 
                                                             // Controleer of startIndex en length geldig zijn
-                                                            var _range = new TextRange(run.ContentStart, run.ContentEnd);
+                                                            var range = new TextRange(run.ContentStart, run.ContentEnd);
                                                             // The whole text of the run is replaced, from offset
                                                             // 0 to its length. The check makes sure the range
                                                             // covers that many characters before pointers are
                                                             // taken from it.
-                                                            if (_range.Text.Length >= startIndex + length)
+                                                            if (range.Text.Length >= startIndex + length)
                                                             {
                                                                 // Bepaal de posities van het segment
-                                                                TextPointer startPointer = _range.Start.GetPositionAtOffset(startIndex, LogicalDirection.Forward);
-                                                                TextPointer endPointer = _range.Start.GetPositionAtOffset(startIndex + length, LogicalDirection.Backward);
+                                                                TextPointer startPointer = range.Start.GetPositionAtOffset(startIndex, LogicalDirection.Forward);
+                                                                TextPointer endPointer = range.Start.GetPositionAtOffset(startIndex + length, LogicalDirection.Backward);
 
                                                                 // Pas de kleur toe op het segment
                                                                 var segmentRange = new TextRange(startPointer, endPointer);
@@ -327,7 +327,7 @@ namespace SelviNo
                     // At least one label entry exists but no camera passed the checks, so the
                     // status is red. This also covers the case where only "not found" entries were
                     // added.
-                    if (_CamerasEnabled == 0)
+                    if (camerasEnabled == 0)
                     {
                         SetCameraStatus("red", FontWeights.Regular, Colors.Red);
                     }
@@ -364,7 +364,7 @@ namespace SelviNo
             try
             {
                 Point center = new Point(68.5, 68.5);
-                double maxSETWorkersai = 360;
+                double maxValue = 360;
                 // The radius is 65 - 1.5 = 63.5, so a stroke 3 wide stays inside a 130-wide
                 // element. Together with the centre at 68.5, this places the arc inside the
                 // surrounding ellipse.
@@ -380,7 +380,7 @@ namespace SelviNo
 
                 // Value is treated as degrees out of 360, so this maps it to 0–360. For example,
                 // Value 90 gives a quarter arc.
-                double angle = Value / maxSETWorkersai * 360;
+                double angle = Value / maxValue * 360;
                 // -90 degrees puts the start at the top, because in screen coordinates the y axis
                 // points down. Clockwise sweep then fills the circle like a clock face.
                 double startAngle = -90; // bovenkant van de cirkel
@@ -455,7 +455,7 @@ namespace SelviNo
                         // Scales the per-step delay so that 360 steps cover the whole duration:
                         // with Duration 5000 this gives 5 * 2.7777… ≈ 13.9 ms per step, and 360 *
                         // 13.9 ≈ 5000 ms.
-                        double dblDelay_Dafault = (double)Duration / 1000 * 2.7777777777777778;
+                        double dblDelay_Default = (double)Duration / 1000 * 2.7777777777777778;
                         double dblDelay = 0;
 
                         // Telt hoe vaak overgeslagen of gewacht wordt
@@ -501,7 +501,7 @@ namespace SelviNo
                             // positive value means the loop is ahead of schedule and waits. A
                             // negative value means it is behind and skips the wait, so the circle
                             // catches up instead of drifting.
-                            delay = (int)((dblDelay_Dafault * _circleWaitingInSeconds) - dblDelay);
+                            delay = (int)((dblDelay_Default * _circleWaitingInSeconds) - dblDelay);
 
                             // When the loop falls behind, only the largest lag in milliseconds is
                             // kept, in amountOfSeconds, for the test-mode status line. No wait is

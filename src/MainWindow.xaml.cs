@@ -50,7 +50,7 @@ namespace SelviNo
         private string _overRulePracticeName = string.Empty;
         private string _currentConnection = string.Empty;
         private string _currentDatabaseNameAndDirectory = string.Empty;
-        private string _crentPathDatabase = string.Empty;
+        private string _currentPathDatabase = string.Empty;
         private readonly string _registryPath = @"Software\MeldaVik\";
         // The deployment's key for the stored SQL Server password; it is not known here.
         private readonly string _encryptionKey = "<deployment-encryption-key>";
@@ -905,11 +905,11 @@ namespace SelviNo
 
                 for (int pa = 1; pa <= StackPanelPracticesAvailable.Children.Count; pa++)
                 {
-                    if (StackPanelPracticesAvailable.Children[pa - 1] is CheckBox checkBoxasd)
+                    if (StackPanelPracticesAvailable.Children[pa - 1] is CheckBox practiceCheckBox)
                     {
-                        if (checkBoxasd.IsChecked == true)
+                        if (practiceCheckBox.IsChecked == true)
                         {
-                            _practicesAvailable = _practicesAvailable + checkBoxasd.Content?.ToString() + " en ";
+                            _practicesAvailable = _practicesAvailable + practiceCheckBox.Content?.ToString() + " en ";
                         }
                     }
                 }

@@ -40,7 +40,7 @@ namespace SelviNo.Data
             ASAP = 65536
         }
 
-        public static string GetImageFromByteArray(string PhotoEnFace, string str_crentPathDatabase)
+        public static string GetImageFromByteArray(string PhotoEnFace, string currentPathDatabase)
         {
             try
             {
@@ -48,7 +48,7 @@ namespace SelviNo.Data
                 // callers fall back to a placeholder.
                 if (PhotoEnFace == "") return "";
 
-                return str_crentPathDatabase + @"\TabDentsPhotos\" + PhotoEnFace;
+                return currentPathDatabase + @"\TabDentsPhotos\" + PhotoEnFace;
             }
             catch (Exception)
             {
@@ -57,9 +57,9 @@ namespace SelviNo.Data
         }
 
         [SupportedOSPlatform("windows")]
-        public static Task<List<Appointment>> GetAppointmentsAsync(string connectionString, int PatientId, string str_crentPathDatabase, bool _isSQLServer)
+        public static Task<List<Appointment>> GetAppointmentsAsync(string connectionString, int PatientId, string currentPathDatabase, bool isSQLServer)
         {
-            List<Appointment> _Afspraken = new();
+            List<Appointment> afspraken = new();
             // Create the connection
             using (DbConnection conn = new OleDbConnection(connectionString))
             {
@@ -149,7 +149,7 @@ namespace SelviNo.Data
                     while (reader.Read())
                     {
                         string Operator_Photo_EnFace_Path_As_String = GetImageFromByteArray(reader["OperatorDetails_Photo_EnFace"] == DBNull.Value ? string.Empty :
-                                                        Convert.ToString(reader["OperatorDetails_Photo_EnFace"]), str_crentPathDatabase);
+                                                        Convert.ToString(reader["OperatorDetails_Photo_EnFace"]), currentPathDatabase);
 
                         // If reader["Profession_ID"] is not DBNull, then convert it to an integer
                         int? professionID = reader["Profession_ID"] != DBNull.Value ? Convert.ToInt32(reader["Profession_ID"]) : null;
@@ -194,7 +194,7 @@ namespace SelviNo.Data
                         }
 
                         // Create an Appointment object and assign the values from the reader
-                        Appointment _afspraak = new()
+                        Appointment afspraak = new()
                         {
                             OperatorInitials = reader["Initials"]?.ToString() ?? string.Empty,
                             OperatorPrefix = reader["Operator_Prefix"]?.ToString() ?? string.Empty,
@@ -217,7 +217,7 @@ namespace SelviNo.Data
                             OperatorProfession_ID = reader["Appointment_ID"] != DBNull.Value ? Convert.ToInt32(reader["Profession_ID"]) : 0,
                             OperatorPhotoEnfacePathAsString = Operator_Photo_EnFace_Path_As_String
                         };
-                        _Afspraken.Add(_afspraak);
+                        afspraken.Add(afspraak);
                     }
                 }
                 catch (Exception)
@@ -230,7 +230,7 @@ namespace SelviNo.Data
             }
 
             // Runs synchronously; the Task is already complete when returned.
-            return Task.FromResult<List<Appointment>>(new List<Appointment>(_Afspraken));
+            return Task.FromResult<List<Appointment>>(new List<Appointment>(afspraken));
         }
 
         [SupportedOSPlatform("windows")]

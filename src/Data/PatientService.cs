@@ -11,7 +11,7 @@ namespace SelviNo.Data
         /// Gets the Image path 
         /// </summary>
 
-        public static string GetImageFromByteArray(string PhotoEnFace, string str_crentPathDatabase)
+        public static string GetImageFromByteArray(string PhotoEnFace, string currentPathDatabase)
         {
             try
             {
@@ -20,7 +20,7 @@ namespace SelviNo.Data
                     return string.Empty;
                 }
 
-                return str_crentPathDatabase + @"\TabDentsPhotos\" + PhotoEnFace;
+                return currentPathDatabase + @"\TabDentsPhotos\" + PhotoEnFace;
             }
             catch (Exception ex)
             {  
@@ -34,7 +34,7 @@ namespace SelviNo.Data
         /// Gets the patient for a given ID and Birthdate (defined by the currentpatient object)     
         /// </summary>
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-        public async static Task<Patient> GetPatientAsync(Patient currentpatient, string connectionString, string str_crentPathDatabase, bool _isSQLServer)
+        public async static Task<Patient> GetPatientAsync(Patient currentpatient, string connectionString, string currentPathDatabase, bool isSQLServer)
         {
 
             Patient? patientFound = null;
@@ -78,7 +78,7 @@ namespace SelviNo.Data
                     ToSearch.Append("Patient_ID = "); ToSearch.Append(currentpatient.PatientID);
                     ToSearch.Append(" AND ");
                     ToSearch.Append("BirthDate = ");
-                    if (!_isSQLServer)
+                    if (!isSQLServer)
                     {
                         ToSearch.Append((char)35);
                     }
@@ -91,7 +91,7 @@ namespace SelviNo.Data
                     var cultureInfo = currentCulture.Name.Equals("nl-NL") ? currentCulture : new CultureInfo("nl-NL");
                     CultureInfo.CurrentCulture = cultureInfo;
                     ToSearch.Append(currentpatient.BirthDate.ToString("MM/dd/yyyy", cultureInfo));
-                    if (!_isSQLServer)
+                    if (!isSQLServer)
                     {
                         ToSearch.Append((char)35);
                     }
@@ -134,7 +134,7 @@ namespace SelviNo.Data
                                 PasswordHash = dr["PasswordHash"] == DBNull.Value ? string.Empty : Convert.ToString(dr["PasswordHash"]),
                                 AppointmentGuid = dr["AppointmentGuid"] == DBNull.Value ? string.Empty : Convert.ToString(dr["AppointmentGuid"]),
                                 EMail = dr["E_Mail"] == DBNull.Value ? string.Empty : Convert.ToString(dr["E_Mail"]),
-                                PhotoEnFaceAsByteArray = GetImageFromByteArray(dr["Photo_EnFace"] == DBNull.Value ? string.Empty : Convert.ToString(dr["Photo_EnFace"]), str_crentPathDatabase),
+                                PhotoEnFaceAsByteArray = GetImageFromByteArray(dr["Photo_EnFace"] == DBNull.Value ? string.Empty : Convert.ToString(dr["Photo_EnFace"]), currentPathDatabase),
                             };
 
                             patientFound = p;
