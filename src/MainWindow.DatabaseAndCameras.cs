@@ -665,15 +665,15 @@ namespace SelviNo
                 resizeDelayTimer.Stop();
                 // Removing the handler before adding it keeps repeated calls from firing the
                 // handler twice.
-                resizeDelayTimer.Tick -= ResizeDelayTimerTickAsync;
-                resizeDelayTimer.Tick += ResizeDelayTimerTickAsync;
+                resizeDelayTimer.Tick -= ResizeDelayTimerTick;
+                resizeDelayTimer.Tick += ResizeDelayTimerTick;
                 resizeDelayTimer.Interval = TimeSpan.FromMilliseconds(300);
                 resizeDelayTimer.Stop();
 
                 resizeCompletionTimeout.Stop();
                 // The timeout handler is detached here and attached again only after layout and
                 // the welcome text are set.
-                resizeCompletionTimeout.Tick -= ResizeCompletionTimeoutTickAsync;
+                resizeCompletionTimeout.Tick -= ResizeCompletionTimeoutTick;
 
                 _isRefreshing = true;
                 GridDesktop.Opacity = 0;
@@ -751,7 +751,7 @@ namespace SelviNo
                 PatientImage.Visibility = Visibility.Hidden;
                 StatusDockPanel.Visibility = Visibility.Visible;
 
-                resizeCompletionTimeout.Tick += ResizeCompletionTimeoutTickAsync;
+                resizeCompletionTimeout.Tick += ResizeCompletionTimeoutTick;
                 // Ten seconds is given for a resize to complete before the timeout handler runs.
                 resizeCompletionTimeout.Interval = TimeSpan.FromSeconds(10);
                 await Task.Delay(1000);

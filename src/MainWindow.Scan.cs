@@ -341,7 +341,7 @@ namespace SelviNo
                                                     // starts.
                                                     await Task.Delay(1, token);
 
-                                                    await ShowWaitingCircle(_circleWaitingInThousendOfSeconds);
+                                                    await ShowWaitingCircle(_circleWaitingMilliseconds);
 
                                                     // Language ID 19 is what every reset path sets after
                                                     // a patient. The patient's own language from the
@@ -390,15 +390,13 @@ namespace SelviNo
 
                                                     if (_usePatientPicture)
                                                     {
-                                                        // PhotoEnFaceAsByteArray holds a file path despite
-                                                        // its name. A null path falls back to the generic
-                                                        // portrait, and an empty path picks a figure by
-                                                        // GenderId.
-                                                        if (patient.PhotoEnFaceAsByteArray != null)
+                                                        // A null path falls back to the generic portrait,
+                                                        // and an empty path picks a figure by GenderId.
+                                                        if (patient.PhotoEnFacePath != null)
                                                         {
                                                             try
                                                             {
-                                                                if (!string.IsNullOrEmpty(patient.PhotoEnFaceAsByteArray))
+                                                                if (!string.IsNullOrEmpty(patient.PhotoEnFacePath))
                                                                 {
                                                                     Image patientUsagePicture = new Image();
                                                                     System.Drawing.Image patientOriginalPicture = null;
@@ -406,7 +404,7 @@ namespace SelviNo
                                                                     // Only a path containing the database folder is read
                                                                     // from disk. Any other value is not loaded, and the
                                                                     // generic portrait is shown instead.
-                                                                    if (!patient.PhotoEnFaceAsByteArray.Contains(_currentPathDatabase))
+                                                                    if (!patient.PhotoEnFacePath.Contains(_currentPathDatabase))
                                                                     {
                                                                         patientOriginalPicture = ConvertToDrawingImage(new BitmapImage(new Uri("pack://application:,,,/images/photo_portrait_256.png", UriKind.RelativeOrAbsolute)));
                                                                         PatientImage.Source = ConvertToBitmapImage(patientOriginalPicture); 
@@ -416,7 +414,7 @@ namespace SelviNo
                                                                         // The bytes are read into memory first, so the image
                                                                         // does not keep the photo file locked after the
                                                                         // stream is disposed.
-                                                                        using (MemoryStream mStream = new MemoryStream(File.ReadAllBytes(patient.PhotoEnFaceAsByteArray)))
+                                                                        using (MemoryStream mStream = new MemoryStream(File.ReadAllBytes(patient.PhotoEnFacePath)))
                                                                         {
                                                                             patientOriginalPicture = System.Drawing.Image.FromStream(mStream);
                                                                             PatientImage.Source = ConvertToBitmapImage(patientOriginalPicture); 
@@ -731,7 +729,7 @@ namespace SelviNo
                                                                     // SetAppointmentIn changes the properties, so a
                                                                     // repeat scan is reported as "already checked in".
                                                                     AppointmentFlags flagsToCheck = AppointmentFlags.In | AppointmentFlags.In_chair_pre | AppointmentFlags.In_chair | AppointmentFlags.In_chair_ready;
-                                                                    bool hasAnyClearFlag = (appointment.AppointmentProperties & (int)flagsToCheck) != 0;
+                                                                    bool wasAlreadyIn = (appointment.AppointmentProperties & (int)flagsToCheck) != 0;
 
                                                                     // A false result means the arrival could not be
                                                                     // saved. The appointment stays unmarked, and the
@@ -803,7 +801,7 @@ namespace SelviNo
                                                                             }
                                                                         }
 
-                                                                        if (hasAnyClearFlag)
+                                                                        if (wasAlreadyIn)
                                                                         {
                                                                             strStatus = strStatus.TrimEnd(new char[] { '\r', '\n' });
                                                                             strStatus = strStatus + "\n\n" + LanguageResourcesBase.Appointments_HasBeenChecked_OK_AlreadyCheckedIn + "\n";
@@ -871,11 +869,11 @@ namespace SelviNo
                                                         // 4000 gives 6000.
                                                         if (bLocationIsWrong)
                                                         {
-                                                            await ShowWaitingCircle((int)(1.5 * _circleWaitingInThousendOfSeconds));
+                                                            await ShowWaitingCircle((int)(1.5 * _circleWaitingMilliseconds));
                                                         }
                                                         else
                                                         {
-                                                            await ShowWaitingCircle(_circleWaitingInThousendOfSeconds);
+                                                            await ShowWaitingCircle(_circleWaitingMilliseconds);
                                                         }
 
                                                         StatusText.Text = strStatus;
@@ -952,7 +950,7 @@ namespace SelviNo
                                                         StatusDockPanel.Children.Insert(0, StatusErrorLabel);
                                                         await Task.Delay(1, token);
 
-                                                        await ShowWaitingCircle(_circleWaitingInThousendOfSeconds);
+                                                        await ShowWaitingCircle(_circleWaitingMilliseconds);
 
                                                         LanguageResourcesBase.Invoice_Language_ID = 19;
 
@@ -1012,7 +1010,7 @@ namespace SelviNo
                                 // then reset the screen to the idle welcome and start a new cycle.
                                 StatusText.Text = LanguageResourcesBase.ScanTheCQRCode_Wrong;
                                 await Task.Delay(1, token);
-                                await ShowWaitingCircle(_circleWaitingInThousendOfSeconds);
+                                await ShowWaitingCircle(_circleWaitingMilliseconds);
                                 StatusErrorLabel.Content = "";
                                 foreach (var UIEle in StatusDockPanel.Children.Cast<UIElement>().ToList())
                                 {

@@ -123,14 +123,14 @@ namespace SelviNo
             // The combobox index is read as seconds, so the value stored here is in milliseconds:
             // index 3 gives 3000 ms and a 3-second countdown. With no selection the index is -1
             // and the value is -1000.
-            _circleWaitingInThousendOfSeconds = OptionsDurationCombobox.SelectedIndex * 1000;
-            StatusBarCameraLabel.Content = string.Format("Het aftellen van {0} seconden van het het tonen aan de patiënt is begonnen", (_circleWaitingInThousendOfSeconds / 1000).ToString());
+            _circleWaitingMilliseconds = OptionsDurationCombobox.SelectedIndex * 1000;
+            StatusBarCameraLabel.Content = string.Format("Het aftellen van {0} seconden van het het tonen aan de patiënt is begonnen", (_circleWaitingMilliseconds / 1000).ToString());
             StatusBarCameraLabel.UpdateLayout();
             StatusText.Text = "";
             // Lets the status label paint before the countdown is awaited.
             DoEvents();
 
-            await ShowWaitingCircle(_circleWaitingInThousendOfSeconds);
+            await ShowWaitingCircle(_circleWaitingMilliseconds);
             ProgressEllipse.Visibility = Visibility.Visible;
             ProgressArc.Visibility = Visibility.Hidden;
             ProgressPercentageText.Visibility = Visibility.Visible;
@@ -140,10 +140,8 @@ namespace SelviNo
         }
         void LogFileButtonClick(object sender, RoutedEventArgs e)
         {
-            // ApplicationData is the roaming folder, not the local one, despite what the variable
-            // name says.
-            string localAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string logFolderPath = System.IO.Path.Combine(localAppDataPath, @"MeldaVik\Database Test\QRCodeReader Logs");
+            string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string logFolderPath = System.IO.Path.Combine(appDataPath, @"MeldaVik\Database Test\QRCodeReader Logs");
             if (Directory.Exists(logFolderPath))
             {
                 var latestLogFile = new DirectoryInfo(logFolderPath)
@@ -192,12 +190,12 @@ namespace SelviNo
             resizeDelayTimer.Stop();
             // Removing before adding keeps exactly one Tick handler however many times this runs;
             // adding on its own would make the handler fire once per earlier click.
-            resizeDelayTimer.Tick -= ResizeDelayTimerTickAsync; // Remove the previous subscription
-            resizeDelayTimer.Tick += ResizeDelayTimerTickAsync;
+            resizeDelayTimer.Tick -= ResizeDelayTimerTick; // Remove the previous subscription
+            resizeDelayTimer.Tick += ResizeDelayTimerTick;
             resizeDelayTimer.Interval = TimeSpan.FromMilliseconds(300);
             resizeDelayTimer.Stop();
             resizeCompletionTimeout.Stop();
-            resizeCompletionTimeout.Tick -= ResizeCompletionTimeoutTickAsync;
+            resizeCompletionTimeout.Tick -= ResizeCompletionTimeoutTick;
             _isStartingQRReader = true;
             _isStepSettings = false;
             _isResizing = true;
@@ -288,10 +286,10 @@ namespace SelviNo
                     tempConnection = keepthis + "NVT;" + keepthis2;
                 }
                 MessageBox.Show($"De database met provider\n\n{tempConnection}\n\nis niet beschikbaar\n\nEr wordt getracht nogmaals te verbinden", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Warning);
-                // Despite its name this check runs synchronously on the UI thread, so the window
-                // freezes until the OLE DB open succeeds or fails. The reader only starts when
-                // this second attempt succeeds.
-                _isDatabaseAvailable = CheckDatabaseAsync();
+                // This check runs synchronously on the UI thread, so the window freezes until the
+                // OLE DB open succeeds or fails. The reader only starts when this second attempt
+                // succeeds.
+                _isDatabaseAvailable = CheckDatabase();
                 if (!_isDatabaseAvailable) { return; }
             }
             _isResizing = true;
@@ -438,7 +436,7 @@ namespace SelviNo
                 // Runs on every exit, including the early returns, so the timeout handler is
                 // attached even when the reader does not start. The handler was removed near the
                 // top of this method, which keeps a repeated click from attaching it twice.
-                resizeCompletionTimeout.Tick += ResizeCompletionTimeoutTickAsync; // Initialize the timeout
+                resizeCompletionTimeout.Tick += ResizeCompletionTimeoutTick; // Initialize the timeout
                 resizeCompletionTimeout.Interval = TimeSpan.FromSeconds(10);
             }
             _isResizing = false;
@@ -450,7 +448,7 @@ namespace SelviNo
         /// Returns true only when a connection can be opened with _currentConnection. Every failure
         /// is logged and reported as false, never thrown.
         /// </summary>
-        public bool CheckDatabaseAsync()
+        public bool CheckDatabase()
         {
             try
             {
@@ -463,15 +461,15 @@ namespace SelviNo
             }
             catch (OleDbException ex)
             {
-                SafeLog("CheckDatabaseAsync - OleDbException: " + ex.Message + "\nStackTrace: " + ex.StackTrace);
+                SafeLog("CheckDatabase - OleDbException: " + ex.Message + "\nStackTrace: " + ex.StackTrace);
             }
             catch (InvalidOperationException ex)
             {
-                SafeLog("CheckDatabaseAsync - InvalidOperationException: " + ex.Message + "\nStackTrace: " + ex.StackTrace);
+                SafeLog("CheckDatabase - InvalidOperationException: " + ex.Message + "\nStackTrace: " + ex.StackTrace);
             }
             catch (Exception ex)
             {
-                SafeLog("CheckDatabaseAsync - General Exception: " + ex.Message + "\nStackTrace: " + ex.StackTrace);
+                SafeLog("CheckDatabase - General Exception: " + ex.Message + "\nStackTrace: " + ex.StackTrace);
             }
             return false;
         }

@@ -464,9 +464,9 @@ namespace SelviNo
                         int counter3 = 0; // delay > 0
                         int counter4 = 0; // delay = 0
 
-                        int amountOfSeconds = 0;
+                        int maxLagMilliseconds = 0;
 
-                        _circleWaitingInSeconds = 0;
+                        _circleWaitingDegrees = 0;
                         _circleWaitingInterval = 1;
 
                         Stopwatch stopwatch = new Stopwatch();
@@ -476,7 +476,7 @@ namespace SelviNo
                         // Runs one step past 360, because the check is <= and the increment comes
                         // after it. FillCircle clamps any value above 359 to just below 360, so
                         // the overshoot still draws a full circle.
-                        while (_circleWaitingInSeconds <= 360)
+                        while (_circleWaitingDegrees <= 360)
                         {
                             if (_isResizing)
                             {
@@ -487,31 +487,31 @@ namespace SelviNo
                                 break;
                             }
 
-                            _circleWaitingInSeconds += _circleWaitingInterval;
+                            _circleWaitingDegrees += _circleWaitingInterval;
 
                             // Counts down whole seconds from Duration/1000 + 1 towards 1 as the
                             // arc fills. With Duration 5000 and the step at 180, this gives
                             // (int)(5 + 1 - 2.5) = 3. The Duration / 1000 inside uses integer
                             // division, so durations below 1000 ms give 0 seconds there.
-                            ProgressPercentageText.Text = ((int)((double)Duration / 1000 + 1 - ((double)_circleWaitingInSeconds / 360 * (Duration / 1000)))).ToString();
-                            FillCircle(_circleWaitingInSeconds);
+                            ProgressPercentageText.Text = ((int)((double)Duration / 1000 + 1 - ((double)_circleWaitingDegrees / 360 * (Duration / 1000)))).ToString();
+                            FillCircle(_circleWaitingDegrees);
 
                             dblDelay = ((double)stopwatch.ElapsedMilliseconds / _circleWaitingInterval);
                             // The target time for the current step minus the elapsed time. A
                             // positive value means the loop is ahead of schedule and waits. A
                             // negative value means it is behind and skips the wait, so the circle
                             // catches up instead of drifting.
-                            delay = (int)((dblDelay_Default * _circleWaitingInSeconds) - dblDelay);
+                            delay = (int)((dblDelay_Default * _circleWaitingDegrees) - dblDelay);
 
                             // When the loop falls behind, only the largest lag in milliseconds is
-                            // kept, in amountOfSeconds, for the test-mode status line. No wait is
+                            // kept, in maxLagMilliseconds, for the test-mode status line. No wait is
                             // done, so the next step follows at once.
                             if (delay < 0)
                             {
                                 delay = -delay;
-                                if (amountOfSeconds < delay)
+                                if (maxLagMilliseconds < delay)
                                 {
-                                    amountOfSeconds = delay;
+                                    maxLagMilliseconds = delay;
                                 }
                                 counter1++;
                             }
@@ -556,7 +556,7 @@ namespace SelviNo
                             }
                             else
                             {
-                                StatusBarCameraLabel.Content = "Test modus: " + amountOfSeconds.ToString() + " [delay < 0 : " + counter1.ToString() + "] - [delay > " + (Duration / 1000).ToString() + " sec. : " + counter2.ToString() + "] - [delay ok : " + counter3.ToString() + "] - [delay = 0 : " + counter4.ToString() + "] - " +
+                                StatusBarCameraLabel.Content = "Test modus: " + maxLagMilliseconds.ToString() + " [delay < 0 : " + counter1.ToString() + "] - [delay > " + (Duration / 1000).ToString() + " sec. : " + counter2.ToString() + "] - [delay ok : " + counter3.ToString() + "] - [delay = 0 : " + counter4.ToString() + "] - " +
                                     string.Format(LanguageResourcesBase.ElapseTime, stopwatch.ElapsedMilliseconds / 1000.0).ToString();
                             }
 

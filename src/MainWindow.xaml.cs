@@ -57,8 +57,8 @@ namespace SelviNo
         private readonly string DateCompiled = " - " + File.GetLastWriteTime(Environment.ProcessPath).ToString("dd-MM-yyyy");
 
         private int _cameraComboboxListindex;
-        private int _circleWaitingInThousendOfSeconds = 5000;
-        private int _circleWaitingInSeconds;
+        private int _circleWaitingMilliseconds = 5000;
+        private int _circleWaitingDegrees;
         private int _circleWaitingInterval = 1;
         private double _SplitterHorizontalHeightStepQRCode = 1;
 
@@ -103,8 +103,8 @@ namespace SelviNo
                 _resizeTimer.Stop();
                 TryRedraw();
             };
-            resizeDelayTimer.Tick += ResizeDelayTimerTickAsync;
-            resizeCompletionTimeout.Tick += ResizeCompletionTimeoutTickAsync;
+            resizeDelayTimer.Tick += ResizeDelayTimerTick;
+            resizeCompletionTimeout.Tick += ResizeCompletionTimeoutTick;
             Closing += MainWindowClosing;
 
             StartSettingsStep();
@@ -119,7 +119,7 @@ namespace SelviNo
             Mouse.OverrideCursor = Cursors.Wait;
             await ShowWaitingProgressBar();
             GetDatabaseProperties();
-            _isDatabaseAvailable = CheckDatabaseAsync();
+            _isDatabaseAvailable = CheckDatabase();
             GetAllCameras();
             // GetAllKamers clears the wait cursor.
             GetAllKamers();
@@ -256,7 +256,7 @@ namespace SelviNo
             }
         }
 
-        private void ResizeDelayTimerTickAsync(object sender, EventArgs e)
+        private void ResizeDelayTimerTick(object sender, EventArgs e)
         {
             resizeDelayTimer.Stop();
             EndResize(LanguageResourcesBase.IsResizing_Ready);
@@ -266,7 +266,7 @@ namespace SelviNo
         /// The timeout also runs while a scan goes on; it acts only on a resize that never
         /// completed.
         /// </summary>
-        private void ResizeCompletionTimeoutTickAsync(object sender, EventArgs e)
+        private void ResizeCompletionTimeoutTick(object sender, EventArgs e)
         {
             resizeCompletionTimeout.Stop();
             if (_isResizing && !_isStepSettings)
@@ -869,7 +869,7 @@ namespace SelviNo
                 {
                     // The selected index counts as whole seconds and is stored in milliseconds.
                     // Example: index 3 gives 3000.
-                    _circleWaitingInThousendOfSeconds = (int)(intOptionsDurationCombobox * 1000);
+                    _circleWaitingMilliseconds = (int)(intOptionsDurationCombobox * 1000);
 
                     // The text element may not exist yet while the window is still loading.
                     if (this.ProgressPercentageText != null)

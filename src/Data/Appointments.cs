@@ -40,12 +40,11 @@ namespace SelviNo.Data
             ASAP = 65536
         }
 
-        public static string GetImageFromByteArray(string PhotoEnFace, string currentPathDatabase)
+        public static string GetImagePath(string PhotoEnFace, string currentPathDatabase)
         {
             try
             {
-                // Returns a path string, not image data; an empty photo name means no photo, so
-                // callers fall back to a placeholder.
+                // An empty photo name means no photo, so callers fall back to a placeholder.
                 if (PhotoEnFace == "") return "";
 
                 return currentPathDatabase + @"\TabDentsPhotos\" + PhotoEnFace;
@@ -148,7 +147,7 @@ namespace SelviNo.Data
 
                     while (reader.Read())
                     {
-                        string Operator_Photo_EnFace_Path_As_String = GetImageFromByteArray(reader["OperatorDetails_Photo_EnFace"] == DBNull.Value ? string.Empty :
+                        string Operator_Photo_EnFace_Path_As_String = GetImagePath(reader["OperatorDetails_Photo_EnFace"] == DBNull.Value ? string.Empty :
                                                         Convert.ToString(reader["OperatorDetails_Photo_EnFace"]), currentPathDatabase);
 
                         // If reader["Profession_ID"] is not DBNull, then convert it to an integer

@@ -746,7 +746,7 @@ namespace SelviNo.Data
         public string PasswordHash { get; set; } = "";
         public string PatientID_AsString { get; set; } = "";
         public string PhotoEnFace { get; set; } = "";
-        public string PhotoEnFaceAsByteArray { get; set; } = "";
+        public string PhotoEnFacePath { get; set; } = "";
         public string PostalCode { get; set; } = "";
         public string Token { get; set; } = "";
         public string UserName { get; set; } = "";

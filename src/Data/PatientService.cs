@@ -11,7 +11,7 @@ namespace SelviNo.Data
         /// Gets the Image path 
         /// </summary>
 
-        public static string GetImageFromByteArray(string PhotoEnFace, string currentPathDatabase)
+        public static string GetImagePath(string PhotoEnFace, string currentPathDatabase)
         {
             try
             {
@@ -134,7 +134,7 @@ namespace SelviNo.Data
                                 PasswordHash = dr["PasswordHash"] == DBNull.Value ? string.Empty : Convert.ToString(dr["PasswordHash"]),
                                 AppointmentGuid = dr["AppointmentGuid"] == DBNull.Value ? string.Empty : Convert.ToString(dr["AppointmentGuid"]),
                                 EMail = dr["E_Mail"] == DBNull.Value ? string.Empty : Convert.ToString(dr["E_Mail"]),
-                                PhotoEnFaceAsByteArray = GetImageFromByteArray(dr["Photo_EnFace"] == DBNull.Value ? string.Empty : Convert.ToString(dr["Photo_EnFace"]), currentPathDatabase),
+                                PhotoEnFacePath = GetImagePath(dr["Photo_EnFace"] == DBNull.Value ? string.Empty : Convert.ToString(dr["Photo_EnFace"]), currentPathDatabase),
                             };
 
                             patientFound = p;

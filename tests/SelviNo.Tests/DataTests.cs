@@ -41,8 +41,8 @@ public sealed class DataTests : IClassFixture<PgDatabase>, IDisposable
     {
         AddPatient(42, new DateTime(1980, 3, 15));
         var p = await PatientService.GetPatientAsync(new Patient { PatientID = 42, BirthDate = new DateTime(1980, 3, 15) }, cs, DbPath, true);
-        Assert.Equal(("", 42, "Jansen", "15-03-1980", PatientService.GetImageFromByteArray("p42.jpg", DbPath)),
-            (p.Error, p.PatientID, p.LastName, p.BirthDate_AsString, p.PhotoEnFaceAsByteArray));
+        Assert.Equal(("", 42, "Jansen", "15-03-1980", PatientService.GetImagePath("p42.jpg", DbPath)),
+            (p.Error, p.PatientID, p.LastName, p.BirthDate_AsString, p.PhotoEnFacePath));
     }
 
     [Fact]
@@ -100,7 +100,7 @@ public sealed class DataTests : IClassFixture<PgDatabase>, IDisposable
     public async Task OperatorPhoto_OwnOrPlaceholderByProfessionAndTitle(int profession, int? title, string? photo, string? expected)
     {
         // The operator's own photo: the path the program builds from the database folder.
-        expected ??= AppointmentService.GetImageFromByteArray(photo!, DbPath);
+        expected ??= AppointmentService.GetImagePath(photo!, DbPath);
         AddOperatorInRoom(profession, title, photo);
         AddAppointment(1, 42, DateTime.Today.AddHours(9));
         var list = await AppointmentService.GetAppointmentsAsync(cs, 42, DbPath, true);
