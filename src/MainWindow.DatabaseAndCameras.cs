@@ -171,7 +171,7 @@ namespace SelviNo
 
         private static string FormatVersion(Version version, int minTokens = 2, int maxTokens = 4)
         {
-            int[]? tokens =
+            int[] tokens =
             [
                 version.Major,
                 version.Minor,
@@ -182,9 +182,7 @@ namespace SelviNo
             var lastTokenIndex = maxTokens;
             while (lastTokenIndex > minTokens && tokens[lastTokenIndex - 1] == 0)
                 lastTokenIndex -= 1;
-            string stringVersion = string.Join(".", tokens.Take(lastTokenIndex));
-
-            return stringVersion;
+            return string.Join(".", tokens.Take(lastTokenIndex));
         }
 
         /// <summary>
@@ -265,9 +263,9 @@ namespace SelviNo
         private ScrollViewer? GetScrollViewer(DependencyObject o)
         {
             // Return the DependencyObject if it is a ScrollViewer
-            if (o is ScrollViewer)
+            if (o is ScrollViewer viewer)
             {
-                return (ScrollViewer)o;
+                return viewer;
             }
 
             // Searches depth-first and returns the first ScrollViewer met, so a nested one may be

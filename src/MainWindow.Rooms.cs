@@ -253,16 +253,12 @@ namespace SelviNo
             // checkboxes are skipped.
             for (int i = 1; i <= StackPanelPracticesAvailable.Children.Count; i++)
             {
-                if (StackPanelPracticesAvailable.Children[i - 1] is CheckBox)
+                if (StackPanelPracticesAvailable.Children[i - 1] is CheckBox checkBox)
                 {
-                    CheckBox checkBox = (CheckBox)StackPanelPracticesAvailable.Children[i - 1];
-                    if (checkBox != null)
+                    _practicesAvailable = _practicesAvailable + checkBox.Content.ToString() + " en ";
+                    if (checkBox.IsChecked == true)
                     {
-                        _practicesAvailable = _practicesAvailable + checkBox.Content.ToString() + " en ";
-                        if (checkBox.IsChecked == true)
-                        {
-                            _practicesChecked = _practicesChecked + checkBox.Content.ToString() + " en ";
-                        }
+                        _practicesChecked = _practicesChecked + checkBox.Content.ToString() + " en ";
                     }
                 }
             }

@@ -101,10 +101,6 @@ namespace SelviNo
                 var token = _scanQRCodeCancellation.Token;
                 await Task.Delay(1000, token);
 
-                // This storyboard is looked up but never used; the loop fetches "FadeOutDesktop"
-                // again where it needs it.
-                var _FadeInBlinkTops = (Storyboard)FindResource("FadeOutDesktop");
-
                 // The first frame is grabbed with GetScreenPictureEmpty, and its result is
                 // overwritten by the first GetScreenPicture call in the loop.
                 string strQRCodeRead = await GetScreenPictureEmpty(token);
@@ -398,7 +394,6 @@ namespace SelviNo
                                                             {
                                                                 if (!string.IsNullOrEmpty(patient.PhotoEnFacePath))
                                                                 {
-                                                                    Image patientUsagePicture = new Image();
                                                                     System.Drawing.Image patientOriginalPicture = null;
 
                                                                     // Only a path containing the database folder is read

@@ -80,14 +80,14 @@ namespace SelviNo
                     // These ranges come from the result box's selection, not from the paragraph
                     // being built, so the runs keep their own font sizes of 20 and 18.
                     TextRange textRange = new TextRange(ResultRichTextBox.Selection.Start, ResultRichTextBox.Selection.End);
-                    textRange.ApplyPropertyValue(TextElement.FontSizeProperty, (double)20);
+                    textRange.ApplyPropertyValue(TextElement.FontSizeProperty, 20.0);
                     run = new(LanguageResourcesBase.Practice_NoLocation);
                     run.FontSize = 18;
                     run.FontStyle = FontStyles.Italic;
                     run.Foreground = new SolidColorBrush(Colors.Red);
                     paragraph.Inlines.Add(run);
                     textRange = new TextRange(ResultRichTextBox.Selection.Start, ResultRichTextBox.Selection.End);
-                    textRange.ApplyPropertyValue(TextElement.FontSizeProperty, (double)20);
+                    textRange.ApplyPropertyValue(TextElement.FontSizeProperty, 20.0);
                     SettingsRichTextBox.Document.Blocks.Add(paragraph);
                     SettingsRichTextBox.Visibility = Visibility.Visible;
                     InloggenButton.IsEnabled = false;
@@ -252,8 +252,7 @@ namespace SelviNo
                         // grid without column definitions is left untouched.
                         if (parentGrid.ColumnDefinitions.Count > 0)
                         {
-                            var parentRowGrid = parentGrid;
-                            parentRowGrid.RowDefinitions[3].Height = new(verticalValue, GridUnitType.Star);
+                            parentGrid.RowDefinitions[3].Height = new(verticalValue, GridUnitType.Star);
                         }
                     }
                     else
@@ -382,33 +381,26 @@ namespace SelviNo
             {
                 // A closed or missing capture takes the camera-unavailable branch below, and the
                 // reader does not start.
+                if (videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] == null || !videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened)
                 {
-                    using Mat frame = new Mat();
-                    if (videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] != null && videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened)
-                    {
-                        ;
-                    }
-                    else
-                    {
-                        GridDesktop.Opacity = 1.0;
-                        DeskTopImage.Source = new BitmapImage(new Uri("pack://application:,,,/images/dome_camera_512.png"));
-                        DeskTopImage.UpdateLayout();
-                        DeskTopImage.Visibility = Visibility.Visible;
-                        StatusDockPanel.Visibility = Visibility.Visible;
-                        StatusText.Text = LanguageResourcesBase.Error_CameraNotAvailable;
-                        StatusText.Visibility = Visibility.Visible;
-                        StatusText.UpdateLayout();
+                    GridDesktop.Opacity = 1.0;
+                    DeskTopImage.Source = new BitmapImage(new Uri("pack://application:,,,/images/dome_camera_512.png"));
+                    DeskTopImage.UpdateLayout();
+                    DeskTopImage.Visibility = Visibility.Visible;
+                    StatusDockPanel.Visibility = Visibility.Visible;
+                    StatusText.Text = LanguageResourcesBase.Error_CameraNotAvailable;
+                    StatusText.Visibility = Visibility.Visible;
+                    StatusText.UpdateLayout();
 
-                        PatientImage.Source = new BitmapImage(new Uri("/images/dome_camera_256.png", UriKind.Relative));
-                        PatientImage.Visibility = Visibility.Visible;
+                    PatientImage.Source = new BitmapImage(new Uri("/images/dome_camera_256.png", UriKind.Relative));
+                    PatientImage.Visibility = Visibility.Visible;
 
-                        // Waits one second without blocking the UI thread, so the placeholder
-                        // images and status text show before the message box.
-                        await Task.Delay(1000);
-                        HideWaitingProgressBar();
-                        MessageBox.Show("De camera is niet beschikbaar. Probeer een andere camera.", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Warning);
-                        return;
-                    }
+                    // Waits one second without blocking the UI thread, so the placeholder
+                    // images and status text show before the message box.
+                    await Task.Delay(1000);
+                    HideWaitingProgressBar();
+                    MessageBox.Show("De camera is niet beschikbaar. Probeer een andere camera.", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
                 }
             }
             catch (Exception ex)

@@ -552,12 +552,12 @@ namespace SelviNo
                             // the timer kept pace.
                             if (_isProduction)
                             {
-                                StatusBarCameraLabel.Content = string.Format(LanguageResourcesBase.ElapseTime, stopwatch.ElapsedMilliseconds / 1000.0).ToString();
+                                StatusBarCameraLabel.Content = string.Format(LanguageResourcesBase.ElapseTime, stopwatch.ElapsedMilliseconds / 1000.0);
                             }
                             else
                             {
                                 StatusBarCameraLabel.Content = "Test modus: " + maxLagMilliseconds.ToString() + " [delay < 0 : " + counter1.ToString() + "] - [delay > " + (Duration / 1000).ToString() + " sec. : " + counter2.ToString() + "] - [delay ok : " + counter3.ToString() + "] - [delay = 0 : " + counter4.ToString() + "] - " +
-                                    string.Format(LanguageResourcesBase.ElapseTime, stopwatch.ElapsedMilliseconds / 1000.0).ToString();
+                                    string.Format(LanguageResourcesBase.ElapseTime, stopwatch.ElapsedMilliseconds / 1000.0);
                             }
 
                             StatusBarCameraLabel.UpdateLayout();

@@ -334,8 +334,6 @@ namespace SelviNo
 
                     if (sender is Slider slider)
                     {
-                        RoutedPropertyChangedEventArgs<double> args = new RoutedPropertyChangedEventArgs<double>(slider.Value, slider.Value + e.HorizontalChange);
-
                         // The drag has already moved the value, so the target is the current value,
                         // taken as a fraction of the range. Example: Min -64, Max 64, Value 0 gives
                         // 64 / 128 = 0.5, so the new value is -64 + 128 × 0.5 = 0.
@@ -595,8 +593,6 @@ namespace SelviNo
                         _cameraComboboxListindex = intCameraCombobox; // Since only 1 camera can be active at the same time.
 
                         //highlight camera selected
-                        int count = 1;
-
                         foreach (var block in CamerasRichTextBox.Document.Blocks)
                         {
                             if (block is Paragraph paragraph)
@@ -623,8 +619,6 @@ namespace SelviNo
                                             run.Foreground = Brushes.DarkGray;
                                             run.FontWeight = FontWeights.Normal;
                                         }
-
-                                        count++;
                                     }
                                 }
                             }
@@ -635,8 +629,6 @@ namespace SelviNo
                         _cameraComboboxListindex = intCameraCombobox; // Since only 1 camera can be active at the same time.
 
                         //highlight camera selected
-                        int count = 1;
-
                         foreach (var block in CamerasRichTextBox.Document.Blocks)
                         {
                             if (block is Paragraph paragraph)
@@ -659,8 +651,6 @@ namespace SelviNo
                                             run.Foreground = Brushes.DarkGray;
                                             run.FontWeight = FontWeights.Normal;
                                         }
-
-                                        count++;
                                     }
                                 }
                             }
@@ -869,7 +859,7 @@ namespace SelviNo
                 {
                     // The selected index counts as whole seconds and is stored in milliseconds.
                     // Example: index 3 gives 3000.
-                    _circleWaitingMilliseconds = (int)(intOptionsDurationCombobox * 1000);
+                    _circleWaitingMilliseconds = intOptionsDurationCombobox * 1000;
 
                     // The text element may not exist yet while the window is still loading.
                     if (this.ProgressPercentageText != null)

@@ -165,29 +165,29 @@ namespace SelviNo.Data
                             {
                                 if (titleID % 2 == 1)
                                 {
-                                    Operator_Photo_EnFace_Path_As_String = @$"/Images/Operator_Dentist_Male.png";
-                                } else Operator_Photo_EnFace_Path_As_String = @$"/Images/Operator_Dentist_Female.png";
+                                    Operator_Photo_EnFace_Path_As_String = "/Images/Operator_Dentist_Male.png";
+                                } else Operator_Photo_EnFace_Path_As_String = "/Images/Operator_Dentist_Female.png";
                             }
                             else if (professionID == 2)
                             {
                                 if (titleID % 2 == 1)
                                 {
-                                    Operator_Photo_EnFace_Path_As_String = @$"/Images/Operator_Hygienist_Male.png";
+                                    Operator_Photo_EnFace_Path_As_String = "/Images/Operator_Hygienist_Male.png";
                                 } 
                                 else
                                 {
-                                    Operator_Photo_EnFace_Path_As_String = @$"/Images/Operator_Hygienist_Female.png";
+                                    Operator_Photo_EnFace_Path_As_String = "/Images/Operator_Hygienist_Female.png";
                                 }
                             }
                             else
                             {
                                 if (titleID % 2 == 1)
                                 {
-                                    Operator_Photo_EnFace_Path_As_String = @$"/Images/Operator_Assistent_Male.png"; // Default placeholder for other profession ID
+                                    Operator_Photo_EnFace_Path_As_String = "/Images/Operator_Assistent_Male.png"; // Default placeholder for other profession ID
                                 }
                                 else
                                 {
-                                    Operator_Photo_EnFace_Path_As_String = @$"/Images/Operator_Assistent_Female.png"; // Default placeholder for other profession ID
+                                    Operator_Photo_EnFace_Path_As_String = "/Images/Operator_Assistent_Female.png"; // Default placeholder for other profession ID
                                 }
                             }
                         }
@@ -229,7 +229,7 @@ namespace SelviNo.Data
             }
 
             // Runs synchronously; the Task is already complete when returned.
-            return Task.FromResult<List<Appointment>>(new List<Appointment>(afspraken));
+            return Task.FromResult(afspraken);
         }
 
         [SupportedOSPlatform("windows")]
@@ -275,13 +275,13 @@ namespace SelviNo.Data
                 {
                     // Returns true even if no row matched the id, since the affected-row count is
                     // discarded.
-                    return Task.FromResult<bool>(false);
+                    return Task.FromResult(false);
                 }
 
                 conn.Close();
             }
 
-            return Task.FromResult<bool>(true);
+            return Task.FromResult(true);
         }
     }   
 }

@@ -80,11 +80,11 @@ namespace SelviNo.Data
                     ToSearch.Append("BirthDate = ");
                     if (!isSQLServer)
                     {
-                        ToSearch.Append((char)35);
+                        ToSearch.Append('#');
                     }
                     else
                     {
-                        ToSearch.Append((char)39);
+                        ToSearch.Append('\'');
                     }
 
                     var currentCulture = CultureInfo.CurrentCulture;
@@ -93,11 +93,11 @@ namespace SelviNo.Data
                     ToSearch.Append(currentpatient.BirthDate.ToString("MM/dd/yyyy", cultureInfo));
                     if (!isSQLServer)
                     {
-                        ToSearch.Append((char)35);
+                        ToSearch.Append('#');
                     }
                     else
                     {
-                        ToSearch.Append((char)39);
+                        ToSearch.Append('\'');
                     }
 
                     using (var dr = new OleDbCommand(ToSearch.ToString(), (OleDbConnection)connection).ExecuteReader())
@@ -158,7 +158,7 @@ namespace SelviNo.Data
                 }
                 else
                 {
-                    strException = ex.InnerException.Message.ToString();
+                    strException = ex.InnerException.Message;
 
                     if (strException == "")
                     {
@@ -228,7 +228,6 @@ namespace SelviNo.Data
                 }
                 catch (Exception ex)
                 {
-                    var strFout = ex.Message;
                     // A failed read returns no rooms, which the caller reports, not a partial list.
                     lstKamers.Clear();
                 }
@@ -237,7 +236,7 @@ namespace SelviNo.Data
 
             };
 
-            return Task.FromResult(new List<Kamer>(lstKamers));
+            return Task.FromResult(lstKamers);
 
         }
 
