@@ -307,9 +307,9 @@ namespace SelviNo
                 AvailableCameras = null;
                 AvailableCameras = new List<int>();
 
-                // Probes DirectShow device indices 0 to 4, so videoCaptures needs at least five
-                // slots. Cameras at index 5 or higher are never found.
-                for (int i = 0; i < 5; i++)
+                // Probes DirectShow device indices 0 to 4, one per videoCaptures slot. Cameras at
+                // index 5 or higher are never found.
+                for (int i = 0; i < CameraSlots; i++)
                 {
                     SettingsWelcomeText.Text = string.Format(LanguageResourcesBase.Welcome_Loading, "...." + new string('.', i));
 

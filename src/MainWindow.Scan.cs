@@ -339,11 +339,11 @@ namespace SelviNo
 
                                                     await ShowWaitingCircle(_circleWaitingMilliseconds);
 
-                                                    // Language ID 19 is what every reset path sets after
-                                                    // a patient. The patient's own language from the
+                                                    // Dutch is what every reset path sets after a
+                                                    // patient. The patient's own language from the
                                                     // else branch therefore never lasts into the next
                                                     // scan.
-                                                    LanguageResourcesBase.Invoice_Language_ID = 19;
+                                                    LanguageResourcesBase.Invoice_Language_ID = LanguageResourcesBase.LANG_DUTCH;
 
                                                     StatusErrorLabel.Content = "";
                                                     // Only labels with blank content are removed, which
@@ -918,9 +918,9 @@ namespace SelviNo
                                                         StatusText.Foreground = new SolidColorBrush(Colors.Black);
                                                         StatusText.UpdateLayout();
 
-                                                        // The language is reset to ID 19 so the next patient
+                                                        // The language is reset to Dutch so the next patient
                                                         // starts in the same default language.
-                                                        LanguageResourcesBase.Invoice_Language_ID = 19;
+                                                        LanguageResourcesBase.Invoice_Language_ID = LanguageResourcesBase.LANG_DUTCH;
 
                                                         await Task.Delay(1, token);
                                                         InitializeAsync();
@@ -947,7 +947,7 @@ namespace SelviNo
 
                                                         await ShowWaitingCircle(_circleWaitingMilliseconds);
 
-                                                        LanguageResourcesBase.Invoice_Language_ID = 19;
+                                                        LanguageResourcesBase.Invoice_Language_ID = LanguageResourcesBase.LANG_DUTCH;
 
                                                         StatusErrorLabel.Content = "";
                                                         GridMainRowStatus.Height = GridLength.Auto;

@@ -294,13 +294,12 @@ namespace SelviNo
             _isResizing = true;
             try
             {
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < CameraSlots; i++)
                 {
                     // Releases and disposes every capture slot except the one mapped to the
                     // selected camera, so only that device stays open for the reader. The loop
-                    // assumes videoCaptures has at least five slots and that the combobox index is
-                    // valid in _availableCamera2CaptureID; a bad index throws and is only logged
-                    // by the outer catch.
+                    // assumes that the combobox index is valid in _availableCamera2CaptureID; a
+                    // bad index throws and is only logged by the outer catch.
                     if (i != _availableCamera2CaptureID[_cameraComboboxListindex])
                     {
                         try

@@ -88,17 +88,17 @@ namespace SelviNo.Data
                 DateTime timestamp = AppointmentDate;
                 CultureInfo ci = CultureInfo.CurrentCulture;
 
-                // Language ids 19 and 0 and any unknown id give Dutch; 9 gives British and 1 US
-                // English.
-                if (LanguageResourcesBase.Invoice_Language_ID == 19 || LanguageResourcesBase.Invoice_Language_ID == 0)
+                // Dutch, neutral and any unknown id give Dutch; English gives British and 1
+                // (SUBLANG_ENGLISH_US) US English.
+                if (LanguageResourcesBase.Invoice_Language_ID == LanguageResourcesBase.LANG_DUTCH || LanguageResourcesBase.Invoice_Language_ID == LanguageResourcesBase.LANG_NEUTRAL)
                 {
                     ci = new CultureInfo("nl-NL");
                 }
-                else if (LanguageResourcesBase.Invoice_Language_ID == 9)
+                else if (LanguageResourcesBase.Invoice_Language_ID == LanguageResourcesBase.LANG_ENGLISH)
                 {
                     ci = new CultureInfo("en-GB");
                 }
-                else if (LanguageResourcesBase.Invoice_Language_ID == 1)
+                else if (LanguageResourcesBase.Invoice_Language_ID == LanguageResourcesBase.SUBLANG_ENGLISH_US)
                 {
                     ci = new CultureInfo("en-US");
                 }

@@ -90,9 +90,9 @@ namespace SelviNo.Data
                 query.Append("Appointments.Appointment_FreeText, ");
                 query.Append("Appointments.Appointment_LastDateChanged, ");
                 query.Append("Operator.Photo_EnFace AS OperatorDetails_Photo_EnFace, ");
-                // Only id 19 selects Dutch profession names; id 0 still gets English here, though
-                // BehandelDatum treats 0 as Dutch.
-                if (LanguageResourcesBase.Invoice_Language_ID == 19)
+                // Only Dutch selects Dutch profession names; neutral (0) still gets English here,
+                // though BehandelDatum treats it as Dutch.
+                if (LanguageResourcesBase.Invoice_Language_ID == LanguageResourcesBase.LANG_DUTCH)
                 {
                     query.Append("Profession.Description_Dutch AS Profession_Description, ");
                 }
