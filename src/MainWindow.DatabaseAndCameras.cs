@@ -235,7 +235,7 @@ namespace SelviNo
         }
 
         /// <summary>
-        /// DoEvents waits until a process is ready and releases the main thread of the won rendering frames, like ShowrogressBar
+        /// Lets the dispatcher run its pending work, such as rendering the progress bar, before it returns.
         /// </summary>
         private static void DoEvents()
         {
@@ -409,7 +409,7 @@ namespace SelviNo
                     List<string> cameraNames = new();
 
                     Paragraph paragraph = new Paragraph();
-                    Run star = new Run("");
+                    Run cameraRun = new Run("");
                     Run paragraphBefore = new Run("");
                     Run paragraphAfter = new Run("");
 
@@ -436,21 +436,21 @@ namespace SelviNo
                         paragraph.Inlines.Add(container);
                         paragraph.Inlines.Add(paragraphAfter);
 
-                        star = new Run((i + 1).ToString());
-                        star.Tag = "styledRun" + i.ToString();
-                        star.FontSize = 18;
+                        cameraRun = new Run((i + 1).ToString());
+                        cameraRun.Tag = "styledRun" + i.ToString();
+                        cameraRun.FontSize = 18;
 
                         if (_cameraComboboxListindex == i)
                         {
-                            star.Foreground = new SolidColorBrush(Colors.DarkBlue);
-                            star.FontWeight = FontWeights.Bold;
+                            cameraRun.Foreground = new SolidColorBrush(Colors.DarkBlue);
+                            cameraRun.FontWeight = FontWeights.Bold;
                         }
                         else
                         {
-                            star.Foreground = new SolidColorBrush(Colors.DarkGray);
-                            star.FontWeight = FontWeights.Normal;
+                            cameraRun.Foreground = new SolidColorBrush(Colors.DarkGray);
+                            cameraRun.FontWeight = FontWeights.Normal;
                         }
-                        paragraph.Inlines.Add(star);
+                        paragraph.Inlines.Add(cameraRun);
 
                         CamerasRichTextBox.Document.Blocks.Add(paragraph);
 
@@ -505,28 +505,28 @@ namespace SelviNo
                                             bool noise = false;
                                             if (noiseLevelPre != 0)
                                             {
-                                                using (var mat = new Emgu.CV.Mat())
+                                                using (var stdDevMat = new Emgu.CV.Mat())
                                                 {
-                                                    using (var mat2 = new Emgu.CV.Mat())
+                                                    using (var meanMat = new Emgu.CV.Mat())
                                                     {
                                                         // Only the standard-deviation output is used. The
                                                         // per-channel deviations are summed, and a total
                                                         // under 15, e.g. 4 + 5 + 5 = 14, marks the picture
                                                         // as too flat to use.
-                                                        Emgu.CV.CvInvoke.MeanStdDev(frame, mat2, mat, null);
+                                                        Emgu.CV.CvInvoke.MeanStdDev(frame, meanMat, stdDevMat, null);
 
-                                                        var doubleArray = (double[,])mat.GetData(true);
+                                                        var stdDevData = (double[,])stdDevMat.GetData(true);
                                                         try
                                                         {
                                                             // The loops walk whatever shape GetData returns, so
                                                             // a one-column or one-row layout both sum correctly.
                                                             // Any exception here leaves the partial sum in
                                                             // place.
-                                                            for (int y = 0; y < doubleArray.GetLength(0); y++)
+                                                            for (int y = 0; y < stdDevData.GetLength(0); y++)
                                                             {
-                                                                for (int x = 0; x < doubleArray.GetLength(1); x++)
+                                                                for (int x = 0; x < stdDevData.GetLength(1); x++)
                                                                 {
-                                                                    noiseLevelStd += doubleArray[y, x];
+                                                                    noiseLevelStd += stdDevData[y, x];
                                                                 }
                                                             }
                                                         }
@@ -545,37 +545,37 @@ namespace SelviNo
                                             if (noiseLevelPre == 0)
                                             {
                                                 cameraName = $"Camera {i + 1}";
-                                                star = new Run($"Camera {i + 1} niet beschikbaar");
-                                                star.FontSize = 11;
-                                                star.Tag = "styledRunWarning" + i.ToString();
-                                                star.Foreground = new SolidColorBrush(Colors.Red);
+                                                cameraRun = new Run($"Camera {i + 1} niet beschikbaar");
+                                                cameraRun.FontSize = 11;
+                                                cameraRun.Tag = "styledRunWarning" + i.ToString();
+                                                cameraRun.Foreground = new SolidColorBrush(Colors.Red);
                                             }
                                             else if (noise)
                                             {
                                                 cameraName = $"Camera {i + 1}";
-                                                star = new Run($"Camera {i + 1} niet beschikbaar");
-                                                star.FontSize = 11;
-                                                star.Tag = "styledRunWarning" + i.ToString();
-                                                star.Foreground = new SolidColorBrush(Colors.Red);
+                                                cameraRun = new Run($"Camera {i + 1} niet beschikbaar");
+                                                cameraRun.FontSize = 11;
+                                                cameraRun.Tag = "styledRunWarning" + i.ToString();
+                                                cameraRun.Foreground = new SolidColorBrush(Colors.Red);
                                             }
                                             else if (isLensCap)
                                             {
                                                 cameraName = $"Camera {i + 1}";
-                                                star = new Run($"Camera {i + 1} niet beschikbaar");
-                                                star.FontSize = 11;
-                                                star.Tag = "styledRunWarning" + i.ToString();
-                                                star.Foreground = new SolidColorBrush(Colors.Red);
+                                                cameraRun = new Run($"Camera {i + 1} niet beschikbaar");
+                                                cameraRun.FontSize = 11;
+                                                cameraRun.Tag = "styledRunWarning" + i.ToString();
+                                                cameraRun.Foreground = new SolidColorBrush(Colors.Red);
                                             }
                                             else
                                             {
                                                 cameraName = $"Camera {i + 1}";
-                                                star = new Run($"Camera {i + 1} beschikbaar");
-                                                star.FontSize = 11;
-                                                star.Tag = "styledRunWarning" + i.ToString();
-                                                star.Foreground = new SolidColorBrush(Colors.Black);
+                                                cameraRun = new Run($"Camera {i + 1} beschikbaar");
+                                                cameraRun.FontSize = 11;
+                                                cameraRun.Tag = "styledRunWarning" + i.ToString();
+                                                cameraRun.Foreground = new SolidColorBrush(Colors.Black);
                                             }
 
-                                            paragraph.Inlines.Add(star);
+                                            paragraph.Inlines.Add(cameraRun);
                                             CamerasRichTextBox.Document.Blocks.Add(paragraph);
                                             if (i + 1 < AvailableCameras.Count)
                                                 paragraph = new Paragraph();

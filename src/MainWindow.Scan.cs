@@ -110,7 +110,7 @@ namespace SelviNo
                 // The camera check goes through _availableCamera2CaptureID, indexed by the
                 // selected combo box entry. It assumes that index is in range; an out-of-range
                 // index lands in the general catch and shows "camera not available".
-                if ((videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] != null && videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened))
+                if (videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]] != null && videoCaptures[_availableCamera2CaptureID[_cameraComboboxListindex]].IsOpened)
                 {
                     PatientImage.Source = new BitmapImage(new Uri("/images/dome_camera_256.png", UriKind.RelativeOrAbsolute));
                     PatientImage.Visibility = Visibility.Visible;
@@ -214,8 +214,8 @@ namespace SelviNo
                                 StatusText.Text = "";
                                 await Task.Delay(1000, token);
 
-                                // remove potential previous errors from the statusdockpanel, prevents that they are not decectable later on when emptying the messages like 'Error' ievb
-                                // must be below PLaceholderImage=Hidden 
+                                // Removes earlier error labels from the status dock panel, so they cannot be
+                                // mistaken later for new messages; this must come after PlaceholderImage is hidden.
                                 foreach (UIElement uielem in StatusDockPanel.Children.Cast<UIElement>().ToList())
                                 {
                                     Label lbl = uielem as Label;

@@ -465,7 +465,7 @@ namespace SelviNo
             return false;
         }
         /// <summary>
-        /// ToonWachtbalk()
+        /// Shows the waiting bar.
         /// </summary>
         private async Task<bool> ShowWaitingProgressBar()
         {

@@ -980,7 +980,7 @@ namespace SelviNo.Data
                 // Only the first comma is used. In "A, b, c", everything after it ("b, c") is
                 // moved to the front, giving "b, c A".
                 intPos = strResult.IndexOf(",");
-                // The part before the comma is not trimmed, but the outer Trim at line 889 has
+                // The part before the comma is not trimmed, but the Trim above has
                 // already removed surrounding spaces, and the split leaves none before the comma
                 // in the usual "Berg, van den" form.
                 strResult =
