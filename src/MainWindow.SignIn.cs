@@ -230,7 +230,7 @@ namespace SelviNo
 
             try
             {
-                double verticalValue = _SplitterHorizontalHeightStepQRCode;
+                double verticalValue = _splitterHorizontalHeightStepQRCode;
                 // Clamps the saved splitter height to between 1 and the window height minus 100.
                 // For example, with a 700-pixel window a saved value of 900 becomes 600. The value
                 // is then used as a star weight, not as pixels.
@@ -279,10 +279,10 @@ namespace SelviNo
                 int startpoint = tempConnection.IndexOf("Password=");
                 if (startpoint != -1)
                 {
-                    string keepthis = tempConnection[..(startpoint + 9)];
+                    string upToPassword = tempConnection[..(startpoint + 9)];
                     startpoint = tempConnection.IndexOf("Data", startpoint);
-                    string keepthis2 = startpoint == -1 ? string.Empty : tempConnection.Substring(startpoint);
-                    tempConnection = keepthis + "NVT;" + keepthis2;
+                    string afterPassword = startpoint == -1 ? string.Empty : tempConnection.Substring(startpoint);
+                    tempConnection = upToPassword + "NVT;" + afterPassword;
                 }
                 MessageBox.Show($"De database met provider\n\n{tempConnection}\n\nis niet beschikbaar\n\nEr wordt getracht nogmaals te verbinden", "MeldaVik", MessageBoxButton.OK, MessageBoxImage.Warning);
                 // This check runs synchronously on the UI thread, so the window freezes until the

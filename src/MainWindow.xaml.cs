@@ -60,7 +60,7 @@ namespace SelviNo
         private int _circleWaitingMilliseconds = 5000;
         private int _circleWaitingDegrees;
         private int _circleWaitingInterval = 1;
-        private double _SplitterHorizontalHeightStepQRCode = 1;
+        private double _splitterHorizontalHeightStepQRCode = 1;
 
         private readonly VideoCapture[] videoCaptures = new VideoCapture[CameraSlots];
         private readonly int[] _availableCamera2CaptureID = new int[CameraSlots];

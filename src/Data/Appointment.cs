@@ -159,17 +159,17 @@ namespace SelviNo.Data
             strToDo = strToDo.Trim();
             // Keeps only the text after the last pilcrow; a pilcrow at index 0 is ignored because
             // the check is > 0.
-            int iLength = strToDo.LastIndexOf("¶");
-            if (iLength > 0)
+            int intPosition = strToDo.LastIndexOf("¶");
+            if (intPosition > 0)
             {
-                strToDo = (strToDo.Length > iLength) ? strToDo[++iLength..] : "";
+                strToDo = (strToDo.Length > intPosition) ? strToDo[++intPosition..] : "";
             }
             // Drops everything from one character before "e-mail" onward, so "Call e-mail x"
             // becomes "Call"; a match at index 0 is ignored.
-            iLength = strToDo.ToLower().IndexOf("e-mail");
-            if (iLength > 0)
+            intPosition = strToDo.ToLower().IndexOf("e-mail");
+            if (intPosition > 0)
             {
-                strToDo = strToDo[..(iLength - 1)];
+                strToDo = strToDo[..(intPosition - 1)];
             }
             return strToDo;
         }
