@@ -226,7 +226,7 @@ namespace SelviNo.Data
                     }
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // A failed read returns no rooms, which the caller reports, not a partial list.
                     lstKamers.Clear();
